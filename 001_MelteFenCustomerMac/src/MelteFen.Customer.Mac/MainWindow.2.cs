@@ -1,0 +1,321 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using MelteFen.Application;
+using MelteFen.Domain;
+using System.Threading.Tasks;
+
+namespace MelteFen.Mac;
+
+public sealed partial class MainWindow : Window
+{
+    private Control LabelPrinterControls() {
+        var panel = new StackPanel { Spacing = 10 };
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,120") };
+        row.Children.Add(Field("ZEBRA PRINTER", _labelPrinter));
+        AddColumn(row, Field("QUANTITY", _labelQuantity), 2);
+        panel.Children.Add(row);
+        _labelQuantity.TextChanged += (_, _) => UpdatePrintButtons();
+        _printLabel.Click += async (_, _) => {
+            if (_outputBusy || _quantityConfirmationOpen) return;
+            try {
+                if (!TryLabelQuantity(out int quantity))
+                    throw new InvalidOperationException("Enter a whole number from 1 to 10,000 labels.");
+                if (_labelPack.SelectedItem is not ProductConfiguration product
+                    || _template.SelectedItem is not LabelTemplate template
+                    || !_date.SelectedDate.HasValue)
+                    throw new InvalidOperationException("Select a pack, template and date.");
+                long id = (_labelPrinter.SelectedItem as PrinterConfiguration)?.Id ?? 0;
+                var request = CreateLabelRequest();
+                request.Quantity = quantity;
+                var printerName = (_labelPrinter.SelectedItem as PrinterConfiguration)?.FriendlyName;
+                if (!await ConfirmLabelQuantity(request, printerName))
+                    return;
+                await RunPhysicalPrint(() =>
+                    _workspace.Printing.PrintLabels(request, id),
+                    quantity);
+            } catch (Exception ex) {
+                _workspace.Diagnostics.Error("Application", "MainWindow.Printers", ex);
+                SetStatus(ex.Message, true);
+            }
+        }; panel.Children.Add(_printLabel);
+        panel.Children.Add(Text("Quantity: 1–10,000 copies. Preview and saved PDF show one label.", 12, "#65766C"));
+        panel.Children.Add(Text(_workspace.ProductionOutput
+            ? "Set up your Zebra in Printers. Check label stock and preview before printing." : _workspace.PublicDemo
+            ? "Set up your Zebra in Printers. Every sample label is clearly marked DEMO." : "Set up a printer in Printers. Physical labels retain a development mark.",
+        12, "#65766C"));
+        return panel;
+    }
+
+    private async Task<bool> ConfirmLabelQuantity(PrintRequest request, string? printer) {
+        var level = PrintSafetyPolicy.GetConfirmationLevel(
+            request.Quantity,
+            101,
+            501);
+        if (level == PrintConfirmationLevel.None)
+            return true;
+        _quantityConfirmationOpen = true;
+        UpdatePrintButtons();
+        try {
+            var dialog = new Window { Title = "Confirm label quantity", Width = 570, Height = 430, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var body = new StackPanel { Margin = new Thickness(24), Spacing = 16 };
+            body.Children.Add(Text("Print " + request.Quantity.ToString("N0") + " labels?", 24, "#173D2C"));
+            body.Children.Add(Text(request.ProductConfiguration.PackSize + "\nGTIN " + request.ProductConfiguration.Gtin + "\nLot " + request.LotNumber + " · " + request.PackDate.ToString("d") + "\nPrinter: " + printer + UpcOverrideSummary(request), 15, "#53665C"));
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+            var cancel = Button("Cancel", false);
+            cancel.IsCancel = true;
+            cancel.Click += (_, _) => dialog.Close(false);
+            var confirm = Button("Print " + request.Quantity.ToString("N0") + " labels", true);
+            confirm.Click += (_, _) => dialog.Close(true);
+            if (level == PrintConfirmationLevel.TypeQuantity) {
+                string expected = request.Quantity.ToString(CultureInfo.InvariantCulture);
+                var typed = Input("Type " + expected);
+                body.Children.Add(Field("TYPE THE QUANTITY TO CONFIRM", typed));
+                confirm.IsEnabled = false;
+                typed.TextChanged += (_, _) => confirm.IsEnabled = typed.Text?.Trim() == expected;
+            } else {
+                body.Children.Add(Text("Check the quantity and label stock before sending this job.", 14, "#53665C"));
+            }
+            actions.Children.Add(cancel);
+            actions.Children.Add(confirm);
+            body.Children.Add(actions);
+            dialog.Content = Scroll(body);
+            return await dialog.ShowDialog<bool>(this);
+        } finally {
+            _quantityConfirmationOpen = false;
+            UpdatePrintButtons();
+        }
+    }
+
+    private async Task PrintLotLabel(long packId) {
+        try {
+            var request = _workspace.LotPrinting.CreateRequest(LotContext(), packId);
+            long id = (_lotPrinter.SelectedItem as PrinterConfiguration)?.Id ?? 0;
+            await RunPhysicalPrint(() => _workspace.Printing.PrintOne(request, id), 1);
+        } catch (Exception ex) {
+            _workspace.Diagnostics.Error("Application", "MainWindow.Printers", ex);
+            SetStatus(ex.Message, true);
+        }
+    }
+
+    private event Action? QueueSelectionChanged;
+    private void SelectQueueJob(long id) { _latestQueueJob = id; QueueSelectionChanged?.Invoke(); }
+    private void RestoreQueueSelection() {
+        var record = _workspace.Printing.Safety.List()
+            .FirstOrDefault(r => System.Text.Json.JsonSerializer.Deserialize<MacPrintEvidence>(r.SubmissionJson)?.QueueTitle is { } title && _workspace.Repository.GetPrintJob(r.OriginalJobId) is { } job && MacPrintSafety.Key(job) == r.JobKey);
+        if (record is not null) SelectQueueJob(record.OriginalJobId);
+    }
+
+    private Control PrintQueueCard(long? fixedId = null, Window owner = null, bool allowRecovery = true) {
+        owner ??= this;
+        var panel = new StackPanel { Spacing = 9 };
+        panel.Children.Add(Text(fixedId is null ? "LATEST PRINT JOB" : "PRINT JOB STATUS", 12, "#173D2C"));
+        var summary = Text("After printing, this panel shows the requested quantity and Mac queue status.", 14, "#334E40");
+        var detail = Text("Queue status does not confirm physical printing. Check the printer and labels.", 13, "#53665C");
+        var remainingText = Text("Tags remaining: unavailable — the USB queue does not report physical label counts.", 13, "#53665C");
+        remainingText.IsVisible = false;
+        var refresh = Button("Refresh status", false);
+        var recover = Button("Print outcome & recovery…", false);
+        refresh.IsEnabled = false;
+        var actions = new WrapPanel { Orientation = Orientation.Horizontal };
+        refresh.Margin = new Thickness(0, 0, 8, 8);
+        recover.Margin = new Thickness(0, 0, 8, 8);
+        actions.Children.Add(refresh);
+        if (allowRecovery) actions.Children.Add(recover);
+        panel.Children.Add(summary);
+        panel.Children.Add(remainingText);
+        panel.Children.Add(detail);
+        panel.Children.Add(actions);
+        DispatcherTimer timer = null;
+        bool reading = false, closed = false, polling = true;
+        Action apply = null;
+        var lastError = (Exception)null;
+        Action onSelection = RefreshUi;
+        Action<bool> schedule = null;
+        Task readAsync = null;
+
+        void RefreshUi() => Dispatcher.UIThread.Post(() => {
+            if (closed || TopLevel.GetTopLevel(panel) is null) return;
+            if (lastError is not null) {
+                polling = false; refresh.IsEnabled = true;
+                summary.Text = PrintStrings.QueueReadFailed;
+                detail.Text = UserFacingMessages.Describe(lastError);
+                return;
+            }
+            apply?.Invoke();
+        });
+
+        refresh.Click += (_, _) => {
+            polling = true; refresh.IsEnabled = false;
+            schedule?.Invoke(true);
+        };
+        recover.Click += async (_, _) => {
+            await ShowPrintRecovery(owner, fixedId);
+            RefreshUi();
+        };
+        timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        timer.Tick += (_, _) => {
+            if (polling) schedule?.Invoke(false);
+        };
+        QueueSelectionChanged += onSelection;
+        panel.AttachedToVisualTree += (_, _) => timer.Start();
+        panel.DetachedFromVisualTree += (_, _) => { closed = true; timer.Stop(); QueueSelectionChanged -= onSelection; };
+        owner.Closed += (_, _) => { closed = true; timer.Stop(); QueueSelectionChanged -= onSelection; };
+        owner.Closing += (_, e) => {
+            if (readAsync is not null && !readAsync.IsCompleted) { e.Cancel = true; schedule?.Invoke(false); }
+        };
+        return Card(panel);
+    }
+
+    public bool UpdateReady(out string reason) {
+        reason = _outputBusy || _printerBusy || _lotBusy || _backupBusy || _customerBusy || _ownerBusy || _queueReads > 0
+            ? "Finish the current operation before installing an update."
+            : ProductDirty || PackDirty || CompanyDirty || LicenseDirty
+            ? "Save or reload your unsaved edits before installing an update."
+            : _workspace.Backups.HasPendingRestore ? "Finish the pending restore before updating." : null;
+        return reason is null;
+    }
+
+    public bool PrepareForAutomaticUpdate() {
+        if (!UpdateReady(out string reason)) { SetStatus(reason, true); return false; }
+        try { _workspace.Backups.CreateBackup(); return true; }
+        catch (Exception ex) { _workspace.Diagnostics.Error("Updates", "Safety backup before installation", ex); SetStatus("Update postponed: a verified backup could not be saved. Check storage and folder access, then try again.", true); return false; }
+    }
+
+    private void ShowBackupReminder() {
+        if (!BackupReminder.Due(BackupReminder.Read(_workspace.Paths), DateTimeOffset.UtcNow)) return;
+        SetStatus("Backup reminder: no recent verified backup is recorded. Open Support → Save a backup and keep a copy outside this Mac.", false);
+    }
+
+    private async Task ShowPrintRecovery(Window owner = null, long? recordId = null) {
+        int proposedCount = 1;
+        var dialog = new Window { Title = "Print outcome & recovery", Width = 950, Height = 840, MinWidth = 760, MinHeight = 620, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush("#F3F6F3") };
+        dialog.Closing += (_, e) => {
+            if (_backupBusy)
+                e.Cancel = true;
+        };
+        var panel = new StackPanel { Margin = new Thickness(28), Spacing = 14 };
+        panel.Children.Add(Text("Print outcome & recovery", 26, "#173D2C"));
+        panel.Children.Add(Text("Check the printer, physical labels and Mac queue before deciding. Queue acceptance does not prove physical printing. No choice here sends a label automatically. If only some labels printed, count them and make sure the old queue job and printer buffer cannot produce more. If either is uncertain, keep the outcome unknown.", 15, "#334E40"));
+        var jobs = Choice("Display");
+        var details = Text("", 14, "#334E40");
+        var outcome = new ComboBox { ItemsSource = new[] { "Confirmed Printed", "Confirmed Not Printed", "Confirmed Partially Printed", "Outcome Still Unknown" }, SelectedIndex = 3, HorizontalAlignment = HorizontalAlignment.Stretch };
+        NumericUpDown count = new() { Minimum = 1, Maximum = 9999, Increment = 1, FormatString = "0", Value = proposedCount, HorizontalAlignment = HorizontalAlignment.Stretch };
+        Control countField = Field("LABELS VERIFIED AS PHYSICALLY PRINTED", count);
+        countField.IsVisible = false;
+        var reason = Input("What did you check? Describe the result without passwords.");
+        reason.MaxLength = 500;
+        var confirm = new CheckBox { Content = "I checked the physical labels. For a final outcome, I verified the old queue job and printer cannot print more." };
+        var save = Button("Record outcome", true);
+        Button retry = Button("Authorize one new print attempt…", false);
+        Button queue = Button("Check Mac queue status", false);
+        var message = Text("", 14, "#334E40");
+        string requestId = Guid.NewGuid().ToString("D");
+        string savedKey = null;
+        Action<string> updateDetail = key => {
+            var current = MacPrintSafety.Find(_workspace.Printing.Safety.List(), key);
+            var job = _workspace.Repository.GetPrintJob(current?.OriginalJobId ?? 0);
+            if (current is null) { details.Text = PrintStrings.NoMatchingPrintRecord; retry.IsEnabled = true; }
+            else if (job is null && current.Status != PrintSafetyStatus.ReplacedByExplicitRetry) { details.Text = PrintStrings.OriginalRecordUnavailable; retry.IsEnabled = false; }
+            else if (current.Status != MacPrintSafety.UnknownOutcome) { var o = MacPrintSafety.Outcome(current.Status); details.Text = (job is null ? PrintStrings.StatusLine(PrintStrings.PreviousAttemptLabel, PrintStrings.ReplacedRecordSummary) : MacPrintSafety.Describe(job)) + " · Verified outcome: " + (o is null ? PrintStrings.Unknown : MacPrintSafety.OutcomeLabel(o.Value)) + " · " + (PrintStrings.ReasonStatusLine(current.OperatorReason ?? PrintStrings.ReasonUnavailable)); countField.IsVisible = o is MacPhysicalOutcome.Unknown or MacPhysicalOutcome.NotPrinted; outcome.IsEnabled = false; reason.IsEnabled = false; confirm.IsEnabled = false; save.IsEnabled = false; queue.IsEnabled = false; retry.IsEnabled = false; requestId = string.Empty; }
+            else { SelectQueueJob(current.OriginalJobId); var recovery = PrintReconciliation.AssessTries(job, _workspace.Printing.FindTries(job)); details.Text = MacPrintSafety.Describe(job) + (recovery.IsComplete ? "" : PrintStrings.QueueMightStillPrint); retry.IsEnabled = recovery.IsComplete; }
+        };
+        outcome.SelectionChanged += (_, _) => { countField.IsVisible = outcome.SelectedIndex is 1 or 2; message.Text = ""; };
+        count.ValueChanged += (_, _) => message.Text = "";
+        save.Click += async (_, _) => { try { var key = requestId is { Length: > 0 } ? _workspace.Printing.Safety.ForRequest(requestId)?.JobKey : null; var done = await Task.Run(() => _workspace.Printing.Safety.RecordOutcome(key, outcome.SelectedIndex switch { 0 => MacPhysicalOutcome.Printed, 1 => MacPhysicalOutcome.NotPrinted, 2 => MacPhysicalOutcome.PartiallyPrinted, _ => MacPhysicalOutcome.Unknown }, reason.Text, confirm.IsChecked == true, (int?)((count.Value is { } value) ? value : 0))); requestId = string.Empty; updateDetail(key ?? MacPrintSafety.Key(done)); message.Text = details.Text; } catch (Exception ex) { message.Text = UserFacingMessages.Describe(ex); } };
+        queue.Click += async (_, _) => {
+            queue.IsEnabled = false;
+            try {
+                string status = await Task.Run(() => PrintReconciliation.CheckQueue(_workspace.Printing));
+                message.Text = status;
+                if (status.Contains("appears again") || status.Contains("Certain physical"))
+                    ShowBackupReminder();
+            } finally {
+                queue.IsEnabled = !string.IsNullOrEmpty(requestId);
+            }
+        };
+        retry.Click += async (_, _) => {
+            var current = MacPrintSafety.Find(_workspace.Printing.Safety.List(), savedKey);
+            var job = _workspace.Repository.GetPrintJob(current?.OriginalJobId ?? 0);
+            if (job is null) return; bool last = PrintSafetyPolicy.UsesLastPackQuantityLimit(job.Product.PackContentType);
+            if (!retry.IsEnabled) return;
+            retry.IsEnabled = false;
+            message.Text = "";
+            try { await RunPhysicalPrint(() => _workspace.Printing.RetryVerifiedFailure(savedKey, requestId, last, job.Product.CartonQuantity, _workspace.Printing.FindTries(job).Select(t => t.Id).ToArray()), job.LabelCount); savedKey = MacPrintSafety.Key(job); requestId = Guid.NewGuid().ToString("D"); updateDetail(savedKey); outcome.SelectedIndex = 3; countField.IsVisible = false; confirm.IsChecked = false; message.Text = ""; }
+            catch (Exception ex) { message.Text = UserFacingMessages.Describe(ex); retry.IsEnabled = false; }
+        };
+        panel.Children.Add(Field("ORIGINAL PRINT RECORD (INCLUDING RECORDS RETAINED THROUGH RESTORE)", jobs));
+        panel.Children.Add(details);
+        panel.Children.Add(queue);
+        panel.Children.Add(Field("VERIFIED OUTCOME", outcome));
+        panel.Children.Add(countField);
+        panel.Children.Add(Text("Confirmed Printed keeps the successful print in History. Confirmed Not Printed permits one separately authorized attempt. Confirmed Partially Printed permits one attempt for only the verified remainder. Still Unknown retains all duplicate and restore protections. Your decision and reason are permanently recorded under this Mac's user name.", 14, "#334E40"));
+        panel.Children.Add(reason);
+        panel.Children.Add(confirm);
+        panel.Children.Add(save);
+        panel.Children.Add(retry);
+        panel.Children.Add(message);
+        // Selects the captured original record.
+        savedKey = recordId is { } saved && _workspace.Repository.GetPrintJob(saved) is { } selectedRecord
+            ? MacPrintSafety.Key(selectedRecord) : null;
+        updateDetail(savedKey);
+        dialog.Content = new ScrollViewer { Content = panel };
+        await dialog.ShowDialog(owner ?? this);
+    }
+
+    private async Task ShowTemplateGuide() {
+        if (_template.SelectedItem is not LabelTemplate template) {
+            SetStatus("Choose a template first.", true);
+            return;
+        }
+        var dialog = new Window { Title = "Template guide", Width = 700, Height = 680, MinWidth = 540, MinHeight = 440, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush("#F3F6F3") };
+        var layout = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
+        var body = Page(template.Name, "Fields and options for this label layout.");
+        body.Children.Add(Banner("Preview confirms the current data and layout before printing."));
+        AddGuideSection(body, "On every template", "Case GTIN, pack date and lot form the main GS1 barcode. Product commodity/variety and pack description come from Products & packs. Responsible party comes from the product's company. Voice Pick is calculated automatically.");
+        bool carton = template.TemplateId == "carton_pallet", standard = template.TemplateId == "standard_peldelin";
+        if (carton) {
+            AddGuideSection(body, "Carton / Pallet fields", "Optional consumer UPC, facility/location, customer/destination, customer reference and QR. Pack week is calculated from pack date. There is no dedicated PLU or grade area.");
+            AddGuideSection(body, "QR for a job", "Under Optional job details on Labels or Lot Print, choose the product default, no QR, Match main barcode (GS1 QR), GS1 Digital Link QR, or custom QR text / URL. Match main barcode uses the job's case GTIN, pack date and lot. Preview and check the expected scan value before printing. These choices do not edit the saved product.");
+            AddGuideSection(body, "Saved QR defaults", "Keep a website or other reusable value under Products & packs → Label defaults & QR. Changing products or packs on Labels resets the job QR choice. Lot Print retains it until New lot / Clear. QR is different from Data Matrix; confirm the retailer's required symbol and exact data before production use.");
+        } else {
+            AddGuideSection(body, "Identifiers", standard
+                ? "Choose PLU for bulk cases or UPC-A for prepack cases. Standard shows one of these alternatives, not both. The corresponding identifier must be valid."
+                : "UPC, PLU, both or neither may be configured. Supplied identifiers must be valid. Their placement adapts to the selected data.");
+            AddGuideSection(body, "Other fields", standard
+                ? "Facility/location and grade are optional. Customer/destination, customer reference and QR are not printed on this template."
+                : "Facility/location is optional. The current workflow does not print the pack's grade, customer/destination, customer reference or QR on Harmonized labels.");
+        }
+        AddGuideSection(body, "Origin and saved defaults", "Growing origin belongs to the selected pack; it is not the company address or facility. Standard and Harmonized require a state/province for USA or Canada. Blank optional job fields use the pack defaults. A filled job field overrides its default for that job only, without changing the pack.");
+        AddGuideSection(body, "Before output", "Use an active product and pack with a valid case GTIN, lot and pack date. Generate a fresh preview after edits. Readiness checks remain authoritative. Physical label printing uses the saved USB Zebra ZD621 with 4 × 2-inch labels.");
+        layout.Children.Add(Scroll(body));
+        var close = Button("Close guide", false);
+        close.Margin = new Thickness(28, 8, 28, 20);
+        close.Click += (_, _) => dialog.Close();
+        Grid.SetRow(close, 1);
+        layout.Children.Add(close);
+        dialog.Content = layout;
+        await dialog.ShowDialog(this);
+    }
+
+    private static void AddGuideSection(StackPanel body, string title, string description) {
+        var section = new StackPanel { Spacing = 7 };
+        section.Children.Add(Text(title, 18, "#173D2C", FontWeight.SemiBold));
+        section.Children.Add(Text(description, 14, "#53665C"));
+        body.Children.Add(Card(section));
+    }
+    private void OnFullScreenClick(object sender, Avalonia.Interactivity.RoutedEventArgs e){WindowState=WindowState==Avalonia.Controls.WindowState.FullScreen?Avalonia.Controls.WindowState.Normal:Avalonia.Controls.WindowState.FullScreen;}
+    private void OnWindowKeyDown(object sender, Avalonia.Input.KeyEventArgs e){if (e.Key==Avalonia.Input.Key.F&&e.KeyModifiers==(Avalonia.Input.KeyModifiers.Control|Avalonia.Input.KeyModifiers.Meta)){WindowState=WindowState==Avalonia.Controls.WindowState.FullScreen?Avalonia.Controls.WindowState.Normal:Avalonia.Controls.WindowState.FullScreen;e.Handled=true;}}
+    private void OnOwnerNavigation(object sender, Avalonia.Interactivity.RoutedEventArgs e){ Try(()=>{RefreshOwner(true);_content.Content=_ownerPage;}); }
+    private void OnLabelsNavigation(object sender, Avalonia.Interactivity.RoutedEventArgs e){_content.Content=_labelsPage;}
+    private void OnLotNavigation(object sender, Avalonia.Interactivity.RoutedEventArgs e){ Try(()=>{RefreshLotChoices();_content.Content=_lotPage;}); }
+}

@@ -1,0 +1,6 @@
+namespace MelteFen.Application;
+
+public interface IZplExportService
+{
+    string Export(string filePrefix, string zpl);
+}

@@ -1,0 +1,6 @@
+namespace MelteFen.Application;
+
+public enum OutputLanguage
+{
+    Zpl
+}

@@ -1,0 +1,12 @@
+using MelteFen.Domain;
+
+namespace MelteFen.Application;
+
+public enum PrinterQueueCompatibility
+{
+    LikelyCompatible,
+    RawPassthrough,
+    Unverified,
+    UnsupportedRawZpl,
+    Unsupported
+}

@@ -1,0 +1,8 @@
+namespace MelteFen.Application;
+
+public enum TwoDimensionalPayloadAuthority
+{
+    NoAuthoritativePayloadRule,
+    AdministratorDefinedLegacyExtension,
+    GeneratedGs1DigitalLink
+}

@@ -1,0 +1,11 @@
+namespace MelteFen.Application;
+
+public enum WindowsPrintMethod
+{
+    ManufacturerDriver,
+    RawPassThrough,
+    RemoteDesktopEasyPrint,
+    VirtualPrinter,
+    Unknown,
+    WindowsGraphical
+}

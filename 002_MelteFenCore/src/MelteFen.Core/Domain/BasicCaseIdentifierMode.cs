@@ -1,0 +1,8 @@
+namespace MelteFen.Domain;
+
+public enum BasicCaseIdentifierMode
+{
+    Unspecified,
+    Plu,
+    Upc
+}

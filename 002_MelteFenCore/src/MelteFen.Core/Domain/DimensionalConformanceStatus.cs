@@ -1,0 +1,9 @@
+namespace MelteFen.Domain;
+
+public enum DimensionalConformanceStatus
+{
+    NotEvaluated,
+    Conformant,
+    Warning,
+    NonConformant
+}

@@ -1,0 +1,7 @@
+namespace MelteFen.Domain;
+
+public enum HistoryCleanupScope
+{
+    All,
+    BeforeDate
+}

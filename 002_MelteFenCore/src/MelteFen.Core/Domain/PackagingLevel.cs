@@ -1,0 +1,10 @@
+namespace MelteFen.Domain;
+
+public enum PackagingLevel
+{
+    Consumer,
+    InnerPack,
+    Case,
+    Rpc,
+    Pallet
+}

@@ -1,0 +1,9 @@
+namespace MelteFen.Domain;
+
+public enum PhysicalObservationStatus
+{
+    NotApplicable,
+    NotTested,
+    Passed,
+    Failed
+}

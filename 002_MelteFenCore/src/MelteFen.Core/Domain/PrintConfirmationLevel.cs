@@ -1,0 +1,8 @@
+namespace MelteFen.Domain;
+
+public enum PrintConfirmationLevel
+{
+    None,
+    Standard,
+    Critical
+}

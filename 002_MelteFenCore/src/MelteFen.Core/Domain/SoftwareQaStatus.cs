@@ -1,0 +1,8 @@
+namespace MelteFen.Domain;
+
+public enum SoftwareQaStatus
+{
+    NotTested,
+    Passed,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace MelteFen.Domain;
+
+public enum SymbolType
+{
+    Gs1128,
+    UpcA,
+    Qr
+}

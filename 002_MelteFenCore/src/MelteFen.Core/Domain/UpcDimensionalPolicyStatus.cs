@@ -1,0 +1,9 @@
+namespace MelteFen.Domain;
+
+public enum UpcDimensionalPolicyStatus
+{
+    NotApplicable,
+    PosProfileConformant,
+    PosProfileNotMetSupplementalCaseApplicabilityUnresolved,
+    ApplicableProfileNotMet
+}

@@ -1,0 +1,9 @@
+namespace MelteFen.Domain;
+
+public enum ValidationSourceCategory
+{
+    Gs1,
+    Peldelin,
+    BuyerPolicy,
+    InternalCompatibility
+}

@@ -1,0 +1,10 @@
+namespace MelteFen.Domain;
+
+public enum VisualReferenceStatus
+{
+    OfficialArtwork,
+    AcceptedPhysicalReference,
+    PELDELINPrintPhysicalReference,
+    InternalReference,
+    None
+}

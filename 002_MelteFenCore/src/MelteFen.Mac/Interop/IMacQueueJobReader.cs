@@ -1,0 +1,6 @@
+namespace MelteFen.Mac;
+
+public interface IMacQueueJobReader
+{
+    MacQueueJob? Read(int id);
+}

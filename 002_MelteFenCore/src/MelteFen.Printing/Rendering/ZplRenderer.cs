@@ -1,0 +1,9 @@
+namespace MelteFen.Printing;
+
+public enum ZplDrawingKind
+{
+    Fill,
+    Stroke,
+    Text,
+    Barcode
+}
