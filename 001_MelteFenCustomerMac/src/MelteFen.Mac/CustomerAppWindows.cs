@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using MelteFen.Application;
 using MelteFen.Licensing;
-using MelteFen.UiCommon;
 namespace MelteFen.Mac;
 public static class CustomerAppWindows{public static Window Create(string directory,ClientConfiguration config,Func<CustomerLicenseClient>? factory=null,bool recovery=false,bool productionOutput=false,string? customerCatalogPath=null){var document=new MacEulaDocumentService(AppContext.BaseDirectory);var license=config.Mode=="Offline"?OfflineLicenses.Verify(config.BundledLicense,config):null;var authority=config.Mode=="Offline"?OfflineLicenses.Authority(config):config.Issuer+"|"+config.ServiceUrl;var company=license?.CustomerName ?? "Company assigned during activation";var accepted=new MacEulaAcceptanceService(directory,authority,company,document);
     if(!accepted.Accepted)return new EulaWindow(accepted,document,company,previous=>Switch(previous,Create(directory,config,factory,recovery,productionOutput,customerCatalogPath)));

@@ -9,11 +9,9 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using MelteFen.Application;
-using MelteFen.Customer.Core;
 using MelteFen.Domain;
 using MelteFen.Licensing;
 using MelteFen.Printing;
-using MelteFen.Validation;
 
 namespace MelteFen.Mac;
 

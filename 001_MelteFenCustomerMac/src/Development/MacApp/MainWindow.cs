@@ -4,14 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Layout;
-using PeldelinApp = MelteFen.Avalonia.MelteFenApplication;
 using MelteFen.Domain;
 using MelteFen.Application;
-using MelteFen.Client;
-using MelteFen.Customer;
-using MelteFen.Customer.Avalonia;
-using MelteFen.Customer.Mac;
-using MelteFen.Devices;
 using MelteFen.Licensing;
 namespace MelteFen.Mac;
 public sealed partial class MainWindow : Window

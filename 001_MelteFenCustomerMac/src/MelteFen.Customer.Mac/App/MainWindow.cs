@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
-using MelteFen.Customer.Core;
 using MelteFen.Domain;
 using MelteFen.Infrastructure;
 using MelteFen.Printing;

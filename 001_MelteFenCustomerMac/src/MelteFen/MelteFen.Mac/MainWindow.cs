@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using MelteFen.Customer.Core;
 using MelteFen.Licensing;
 using MelteFen.Application;
 using MelteFen.Domain;

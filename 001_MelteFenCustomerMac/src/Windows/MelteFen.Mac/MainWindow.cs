@@ -8,7 +8,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using MelteFen.Application;
 using MelteFen.Domain;
-using MelteFen.ExternalHost;
 using MelteFen.Licensing;
 
 namespace MelteFen.Mac;
