@@ -48,8 +48,8 @@ public sealed class HarmonizedPhysicalValidationEvidenceService
             else
             {
                 evidence.EventMatchStatus = matched.Count == 0
-                    ? PhysicalEvidenceMatchStatus.ExactEventNotLinked
-                    : PhysicalEvidenceMatchStatus.AmbiguousEventMatch;
+                    ? PhysicalEvidenceMatchStatus.NoExactEvent
+                    : PhysicalEvidenceMatchStatus.AmbiguousExactEvents;
             }
 
             var id = _evidence.RecordPhysicalValidationEvidence(evidence, matched.Count == 1);
@@ -130,8 +130,8 @@ public sealed class HarmonizedPhysicalValidationEvidenceService
             QrExpected = false,
             QrObservationStatus = PhysicalObservationStatus.Passed,
             UpcDimensionalStatus = upcPresent
-                ? DimensionalConformanceStatus.FailedProfile
-                : DimensionalConformanceStatus.NotTested,
+                ? DimensionalConformanceStatus.NonConformant
+                : DimensionalConformanceStatus.NotEvaluated,
             PhysicalVerifierStatus = PhysicalVerifierStatus.NotTested,
             VoicePickAuthorityStatus = StandardsAuthorityResolutionStatus.Unresolved,
             OverallSampleStatus = PhysicalObservationStatus.Passed,

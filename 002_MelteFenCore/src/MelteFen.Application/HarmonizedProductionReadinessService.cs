@@ -51,7 +51,7 @@ public sealed class HarmonizedProductionReadinessService
 
         if (policy.VoicePickProductionEffect == VoicePickProductionEffect.Blocking
             || (policy.VoicePickRequirement == RequirementLevel.Required
-                && policy.VoicePickAuthorityStatus != StandardsAuthorityResolutionStatus.Verified))
+                && policy.VoicePickAuthorityStatus != StandardsAuthorityResolutionStatus.Resolved))
         {
             AddBlocker(result, "VOICE_PICK_AUTHORITY_UNRESOLVED", "Voice Pick algorithm authority is unresolved.");
         }
@@ -85,8 +85,8 @@ public sealed class HarmonizedProductionReadinessService
         }
 
         result.State = result.HasBlockers
-            ? HarmonizedReadinessState.Blocked
-            : HarmonizedReadinessState.ReadyWithWarnings;
+            ? HarmonizedReadinessState.ProductionBlocked
+            : HarmonizedReadinessState.ProductionEligibleWithWarnings;
         return result;
     }
 
@@ -154,14 +154,14 @@ public sealed class HarmonizedProductionReadinessService
                 "The selected buyer profile is not enabled for production use.");
 
             result.State = rendererResult.HasBlockers
-                ? HarmonizedReadinessState.Blocked
+                ? HarmonizedReadinessState.ProductionBlocked
                 : HarmonizedReadinessState.ValidationOnly;
         }
         else
         {
             result.State = result.HasBlockers
-                ? HarmonizedReadinessState.Blocked
-                : HarmonizedReadinessState.ReadyWithWarnings;
+                ? HarmonizedReadinessState.ProductionBlocked
+                : HarmonizedReadinessState.ProductionEligibleWithWarnings;
         }
 
         return result;

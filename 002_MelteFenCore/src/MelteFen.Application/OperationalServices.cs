@@ -224,7 +224,7 @@ namespace MelteFen.Application
         {
             if (printer == null || String.IsNullOrWhiteSpace(printer.WindowsPrinterName))
                 throw new InvalidOperationException("Select a configured Windows printer queue.");
-            string title = kind == DiagnosticLabelKind.Alignment ? "Alignment Test" : "DEMO Sample PELDELIN";
+            string title = kind == DiagnosticLabelKind.AlignmentTest ? "Alignment Test" : "DEMO Sample PELDELIN";
             string zpl = _renderer.Render(kind);
             DiagnosticPrintAttemptResult result = new DiagnosticPrintAttemptResult { Kind = kind, PrinterQueue = printer.WindowsPrinterName, TimestampUtc = DateTime.UtcNow, PayloadByteCount = Encoding.ASCII.GetByteCount(zpl) };
             _logger.Information("DIAGNOSTIC print attempt: " + title + "; queue=" + printer.WindowsPrinterName + "; quantity=1.");
@@ -245,7 +245,7 @@ namespace MelteFen.Application
             }
             return result;
         }
-        public string Export(DiagnosticLabelKind kind) { return _exportService.Export(kind == DiagnosticLabelKind.Alignment ? "Alignment_Test" : "Sample_PELDELIN_DEMO", _renderer.Render(kind)); }
+        public string Export(DiagnosticLabelKind kind) { return _exportService.Export(kind == DiagnosticLabelKind.AlignmentTest ? "Alignment_Test" : "Sample_PELDELIN_DEMO", _renderer.Render(kind)); }
     }
 
     public sealed class PrinterReconnectCandidate

@@ -9,7 +9,7 @@ public sealed class PeldelinVoicePickAuthorityPolicy
     {
         var hasEvidence = !string.IsNullOrWhiteSpace(authoritativeEvidence);
         var resolved = hasEvidence
-            && (requestedOutcome is VoicePickAuthorityOutcome.None
+            && (requestedOutcome is VoicePickAuthorityOutcome.ResolvedArtworkExplained
                 or VoicePickAuthorityOutcome.ResolvedCurrentPublishedAlgorithmGoverns);
         if (resolved)
             return Decision(requestedOutcome, StandardsAuthorityResolutionStatus.Resolved,

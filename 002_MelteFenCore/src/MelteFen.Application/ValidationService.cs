@@ -44,8 +44,8 @@ namespace MelteFen.Application
                 if (isStandardTemplate)
                 {
                     BasicCaseIdentifierMode mode = request.ProductConfiguration.BasicCaseIdentifierMode; bool hasUpc = !string.IsNullOrWhiteSpace(request.ProductConfiguration.Upc); bool hasPlu = !string.IsNullOrWhiteSpace(request.ProductConfiguration.Plu);
-                    if (mode == BasicCaseIdentifierMode.None) { if (hasPlu && !hasUpc) { mode = BasicCaseIdentifierMode.Plu; } else if (hasUpc && !hasPlu) { mode = BasicCaseIdentifierMode.Upc; } }
-                    if (mode == BasicCaseIdentifierMode.None) { result.Errors.Add("Select whether the Basic Case Label uses PLU (bulk case) or UPC-A (prepack case). A combined Basic identifier mode is not supported by the official reference."); }
+                    if (mode == BasicCaseIdentifierMode.Unspecified) { if (hasPlu && !hasUpc) { mode = BasicCaseIdentifierMode.Plu; } else if (hasUpc && !hasPlu) { mode = BasicCaseIdentifierMode.Upc; } }
+                    if (mode == BasicCaseIdentifierMode.Unspecified) { result.Errors.Add("Select whether the Basic Case Label uses PLU (bulk case) or UPC-A (prepack case). A combined Basic identifier mode is not supported by the official reference."); }
                     else if (mode == BasicCaseIdentifierMode.Plu && !IsValidProductionPlu(request.ProductConfiguration.Plu)) { result.Errors.Add("The Basic Case Label PLU mode requires a valid 4- or 5-digit PLU."); }
                     else if (mode == BasicCaseIdentifierMode.Upc && !IsValidUpcA(request.ProductConfiguration.Upc)) { result.Errors.Add("The Basic Case Label UPC mode requires a valid 12-digit UPC-A with the correct check digit."); }
                     string responsibleParty = !string.IsNullOrWhiteSpace(request.ProductConfiguration.LicensedCompanyName)

@@ -21,10 +21,10 @@ namespace MelteFen.Application
 
         private static readonly Regex FourDigits = new Regex("^[0-9]{4}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-        public VoicePickResolution Resolve(string templateId, bool supportsVoicePick, string? legacyOverride, string? gtin14, string? lot, DateTime? packDate)
+        public VoicePickResolution Resolve(string templateId, bool supported, string? storedOverride, string? gtin, string? lotNumber, DateTime? packDate)
         {
             string? yyMmDd = packDate.HasValue ? packDate.Value.ToString("yyMMdd", CultureInfo.InvariantCulture) : null;
-            return Resolve(templateId, supportsVoicePick, legacyOverride, gtin14, lot, yyMmDd);
+            return Resolve(templateId, supported, storedOverride, gtin, lotNumber, yyMmDd);
         }
 
         public VoicePickResolution Resolve(string templateId, bool supportsVoicePick, string? legacyOverride, string? gtin14, string? lot, string? optionalDateYyMmDd)

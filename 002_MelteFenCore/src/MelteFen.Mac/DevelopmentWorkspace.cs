@@ -175,7 +175,7 @@ public sealed class DevelopmentWorkspace : IDisposable
             Workflow = new PrintWorkflowService(
                 Repository, new LabelTemplateCatalog(), new UnavailableRawPrintService(), new ValidationService(),
                 new FileAuditLogger(Paths.LogDirectory), new InProcessApplicationOperationCoordinator(),
-                licenseGate: new MacDevelopmentLicenseGate(Owner), pdfRenderer: PdfRenderer,
+                printerInspector: null, licenseGate: new MacDevelopmentLicenseGate(Owner), pdfRenderer: PdfRenderer,
                 graphicalPrintService: new UnavailableGraphicalPrintService());
             LotPrinting = new DevelopmentLotService(this);
             Printing = new MacPrintingService(this, printerBackend);
@@ -195,7 +195,7 @@ public sealed class DevelopmentWorkspace : IDisposable
         }
     }
 
-    public IList<LabelTemplate> ActiveTemplates => Repository.GetLabelTemplates()
+    public IList<LabelTemplate> ActiveTemplates => Repository.GetLabelTemplates(false)
         .Where(t => TemplateLaunchPolicy.IsAvailableForNewPrint(t.TemplateId))
         .OrderBy(t => t.TemplateId == "peldelin_harmonized_2024_us" ? 0 : t.TemplateId == "standard_peldelin" ? 1 : 2).ToList();
 

@@ -100,7 +100,7 @@ public sealed class MacBackupRestoreService
         var pending = PendingDirectory(paths); if (!Directory.Exists(pending)) return null;
         try
         {
-            using var _ = new FileApplicationOperationCoordinator(Path.Combine(paths.DataDirectory, "mac-print.lock")).Acquire("apply Mac restore", TimeSpan.Zero);
+            using var lease = new FileApplicationOperationCoordinator(Path.Combine(paths.DataDirectory, "mac-print.lock")).Acquire("apply Mac restore", TimeSpan.Zero);
             var plan = JsonSerializer.Deserialize<MacRestorePlan>(File.ReadAllText(Path.Combine(pending, "request.json")));
             if (plan?.Format != 1 || !Guid.TryParse(plan.RequestId, out _) || string.IsNullOrWhiteSpace(plan.PreparedSha256)) throw new InvalidDataException("The restore request is incomplete.");
             var source = Path.Combine(pending, "database.db");

@@ -38,7 +38,7 @@ public sealed class MacPrintingService
         _workspace = workspace;
         _backend = backend ?? new MacCupsBackend();
         _coordinator = new MelteFen.Infrastructure.FileApplicationOperationCoordinator(System.IO.Path.Combine(workspace.Paths.DataDirectory, "mac-print.lock"));
-        Journal = new MacPrintJournal(workspace.Initializer.ConnectionString, enable: true);
+        Journal = new MacPrintJournal(workspace.Initializer.ConnectionString, initialize: true);
         Safety = new MacPrintSafety(workspace.Initializer.ConnectionString);
         Safety.ImportLegacy(workspace.Repository);
     }

@@ -354,7 +354,7 @@ FROM PrintJobs j JOIN PurgeScope p ON p.Id=j.Id;", connection))
                 using (var reader = command.ExecuteReader())
                 {
                     reader.Read();
-                    var impact = new HistoryCleanupImpact { Scope = cutoffUtc.HasValue ? HistoryCleanupScope.OlderThanDate : HistoryCleanupScope.FullHistory, CutoffUtc = cutoffUtc, PrintJobCount = reader.GetInt32(0), ReprintCount = reader.GetInt32(1) };
+                    var impact = new HistoryCleanupImpact { Scope = cutoffUtc.HasValue ? HistoryCleanupScope.BeforeDate : HistoryCleanupScope.All, CutoffUtc = cutoffUtc, PrintJobCount = reader.GetInt32(0), ReprintCount = reader.GetInt32(1) };
                     impact.OldestUtc = reader.IsDBNull(2) ? (DateTime?)null : ParseUtc(Text(reader, 2));
                     impact.NewestUtc = reader.IsDBNull(3) ? (DateTime?)null : ParseUtc(Text(reader, 3));
                     impact.AffectedCompanyCount = reader.GetInt32(4);

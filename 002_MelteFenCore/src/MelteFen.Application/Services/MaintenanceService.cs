@@ -114,7 +114,7 @@ namespace MelteFen.Application
 
         public static DateTime? ResolveCutoffUtc(HistoryCleanupScope scope, DateTime? selectedLocalDate)
         {
-            if (scope == HistoryCleanupScope.Everything) return null;
+            if (scope == HistoryCleanupScope.All) return null;
             if (!selectedLocalDate.HasValue) throw new ArgumentException("Select a cutoff date.", "selectedLocalDate");
             DateTime selected = DateTime.SpecifyKind(selectedLocalDate.Value.Date, DateTimeKind.Local);
             return selected.ToUniversalTime();

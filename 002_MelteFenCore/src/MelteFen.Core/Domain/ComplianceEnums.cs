@@ -93,7 +93,8 @@ public enum DecodeValidationStatus
 {
     NotTested,
     Passed,
-    Failed
+    Failed,
+    NotExpected
 }
 
 public enum PhysicalEvidenceMatchStatus
@@ -139,5 +140,6 @@ public enum ProductionAvailabilityStatus
     FutureRendererNotEnabled,
     DeferredMetadataOnly,
     ValidationOnly,
-    ProductionAvailableWithStandardsNote
+    ProductionAvailableWithStandardsNote,
+    ProductionAvailableStrict
 }

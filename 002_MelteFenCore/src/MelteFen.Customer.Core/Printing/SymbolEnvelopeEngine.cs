@@ -51,7 +51,7 @@ public sealed class SymbolEnvelopeEngine
             Orientation = SymbolOrientation.Normal,
             QuietZoneXMultiples = Gs1128QuietZoneXMultiples,
             DimensionalConformanceStatus = conformant ?
-                DimensionalConformanceStatus.Conformant : DimensionalConformanceStatus.Nonconformant,
+                DimensionalConformanceStatus.Conformant : DimensionalConformanceStatus.NonConformant,
             DecodeValidationStatus = decodeStatus,
             PhysicalVerifierStatus = verifierStatus,
             DimensionalTarget = "PELDELIN GS1-128 attended handheld: X 0.250-0.750 mm; quiet zone 10X; bars at least 12.7 mm",
@@ -93,7 +93,7 @@ public sealed class SymbolEnvelopeEngine
             Orientation = SymbolOrientation.Normal,
             QuietZoneXMultiples = footprint.QuietZoneModulesPerSide,
             DimensionalConformanceStatus = conformant ?
-                DimensionalConformanceStatus.Conformant : DimensionalConformanceStatus.Nonconformant,
+                DimensionalConformanceStatus.Conformant : DimensionalConformanceStatus.NonConformant,
             DecodeValidationStatus = decodeStatus,
             PhysicalVerifierStatus = verifierStatus,
             DimensionalTarget = "GS1 UPC-A: X 0.0104-0.0260 in; quiet zone at least 9X; nominal minimum bars 0.72 in",
@@ -134,7 +134,7 @@ public sealed class SymbolEnvelopeEngine
             Orientation = SymbolOrientation.Normal,
             QuietZoneXMultiples = quietModules,
             DimensionalConformanceStatus = conformant ?
-                DimensionalConformanceStatus.Conformant : DimensionalConformanceStatus.Nonconformant,
+                DimensionalConformanceStatus.Conformant : DimensionalConformanceStatus.NonConformant,
             DecodeValidationStatus = decodeStatus,
             PhysicalVerifierStatus = verifierStatus,
             DimensionalTarget = "QR quiet-zone envelope: at least 4 modules on every side",

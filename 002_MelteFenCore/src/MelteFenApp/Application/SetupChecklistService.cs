@@ -15,11 +15,11 @@ public sealed class SetupChecklistService
         Add(result, "Owner security", owner ? "Configured" : "Needs setup", owner, SetupDestination.OwnerControls, owner ? "Review Owner" : "Configure Owner");
         var license = new LicensingService(_licensing).Evaluate(DateTime.UtcNow);
         Add(result, "License", license.PrintingAllowed ? "Active" : "Needs attention", license.PrintingAllowed, SetupDestination.OwnerControls, "Review License");
-        var company = _licensing.GetLicensedCompanies().Any(x => x.Active && !x.SlotReleased);
+        var company = _licensing.GetLicensedCompanies(false).Any(x => x.Active && !x.SlotReleased);
         Add(result, "Licensed Company", company ? "Configured" : "None", company, SetupDestination.OwnerControls, company ? "Manage Companies" : "Add Company");
-        var products = _repository.GetProducts().Where(x => x.Active && x.LicensedCompanyActive && !x.LicensedCompanySlotReleased).ToList().Count > 0;
+        var products = _repository.GetProducts(false).Where(x => x.Active && x.LicensedCompanyActive && !x.LicensedCompanySlotReleased).ToList().Count > 0;
         Add(result, "Products", products ? "Configured" : "None", products, SetupDestination.Products, products ? "View Products" : "Add Product");
-        var packs = _repository.GetProductConfigurations().Any(x => x.Active && x.ParentProductActive && x.LicensedCompanyActive && !x.LicensedCompanySlotReleased);
+        var packs = _repository.GetProductConfigurations(false).Any(x => x.Active && x.ParentProductActive && x.LicensedCompanyActive && !x.LicensedCompanySlotReleased);
         Add(result, "Packs", packs ? "Configured" : "None", packs, SetupDestination.Products, packs ? "View Packs" : "Add Pack");
         var printer = HasReadyPrinter();
         Add(result, "Printer", printer ? "Ready" : "Needs setup", printer, SetupDestination.Printers, printer ? "Review Printer" : "Configure Printer");
@@ -30,7 +30,7 @@ public sealed class SetupChecklistService
 
     private bool HasReadyPrinter()
     {
-        var printer = _repository.GetPrinters().FirstOrDefault(x => x.Active && x.IsDefault);
+        var printer = _repository.GetPrinters(false).FirstOrDefault(x => x.Active && x.IsDefault);
         if (printer is null || printer.Dpi <= 0 || !string.Equals(printer.PrinterType, "Zebra ZPL", StringComparison.OrdinalIgnoreCase)) return false;
         if (_inspector is null) return true;
         try

@@ -5,14 +5,14 @@ namespace MelteFen.Mac;
 
 public sealed class MacBackupInfo
 {
-    public required string Path { get; init; }
-    public required string Sha256 { get; init; }
-    public required string InstallationId { get; init; }
-    public required int Products { get; init; }
-    public required int Packs { get; init; }
-    public required int History { get; init; }
-    public required long Bytes { get; init; }
-    public required DateTime ModifiedUtc { get; init; }
+    public string Path { get; init; }
+    public string Sha256 { get; init; }
+    public string InstallationId { get; init; }
+    public int Products { get; init; }
+    public int Packs { get; init; }
+    public int History { get; init; }
+    public long Bytes { get; init; }
+    public DateTime ModifiedUtc { get; init; }
     public string Display => System.IO.Path.GetFileName(Path) + " · " + ModifiedUtc.ToLocalTime().ToString("g");
     public string Summary =>
         $"{Products} {(Products == 1 ? "product" : "products")} · {Packs} {(Packs == 1 ? "pack" : "packs")} · {History} {(History == 1 ? "History record" : "History records")}";
