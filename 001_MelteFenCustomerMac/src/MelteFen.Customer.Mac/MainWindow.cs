@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             _lastLotProof.Click += async (_, _) => await ShowHistoryDetails(_lastLotProofId);
             resultPanel.Children.Add(_lastLotProof);
             page.Children.Add(Card(resultPanel));
-            page.Children.Add(PrintQueueCard(includeLot: true));
+            page.Children.Add(PrintQueueCard());
             _lotCompany.SelectionChanged += (_, _) => { if (!_refreshingLot) Try(() => { BindLotCommodities(null); RenderLotRows(); }); };
             _lotCommodity.SelectionChanged += (_, _) => { if (!_refreshingLot) Try(RenderLotRows); };
             foreach (var box in new[] { _lotNumber, _lotFacility, _lotCustomer, _lotReference })

@@ -6,7 +6,9 @@ using Avalonia.Layout;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using MelteFen.Application;
+using MelteFen.Domain;
 using MelteFen.Licensing;
+using MelteFen.Printing;
 
 namespace MelteFen.Mac;
 
@@ -104,7 +106,7 @@ internal static class Program
         {
             DataDirectory = Path.GetFullPath(args[1]);
             using DevelopmentWorkspace smokeWorkspace = new(DataDirectory);
-            ProductConfiguration product = smokeWorkspace.Repository.GetProductConfigurations().First();
+            ProductConfiguration product = smokeWorkspace.Repository.GetProductConfigurations(false).First();
             foreach (LabelTemplate template in smokeWorkspace.ActiveTemplates)
             {
                 PdfLabelDocument document = smokeWorkspace.PreviewProof(

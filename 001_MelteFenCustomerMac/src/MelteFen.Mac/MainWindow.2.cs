@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
         {
             var selectedName = (_printerQueue.SelectedItem as MacPrinterQueue)?.Name;
             _printerInfo.Text = "Looking for Zebra queues…";
-            var queues = await Task.Run(_workspace.Printing.DiscoverQueues);
+            var queues = await Task.Run(_workspace.Printing.Discover);
             _discoveredQueues = queues;
             _printerQueue.ItemsSource = queues;
             _printerQueue.SelectedItem = queues.FirstOrDefault(q => q.Name == selectedName)

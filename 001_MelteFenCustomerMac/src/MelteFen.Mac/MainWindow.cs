@@ -18,16 +18,9 @@ namespace MelteFen.Mac;
 public sealed partial class MainWindow : Window
 {
     private Control _backupsPage;
-    private readonly ComboBox _backupList;
-    private readonly TextBlock _backupDetails;
-    private readonly TextBlock _backupPending;
-    private readonly Button _restoreBackup;
-    private readonly Button _cancelRestore;
     private MacBackupInfo _reviewedBackup;
     private bool _backupBusy;
     private TextBlock _lastBackupDate;
-    private readonly TextBlock _supportRestoreNotice;
-    private readonly Button _supportPendingRestore;
     public Action<MainWindow> OpenCustomerRecovery { get; set; }
     private Control BuildBackupSection()
     {

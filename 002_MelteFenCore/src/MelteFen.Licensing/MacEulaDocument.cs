@@ -26,8 +26,7 @@ public sealed class MacEulaDocumentService(string applicationDirectory)
 
     public EulaDocumentValidation Validate()
     {
-        const string expected =
-            "83c8da133dd06dc4b3033dc6b415500b7a25f0fc49594332a9ae34c9fbdb5e5a";
+        const string expected = MacEulaPolicy.ExpectedSha256;
         try
         {
             using var stream = File.OpenRead(DocumentPath);

@@ -30,7 +30,7 @@ public sealed class MacEulaAcceptanceService
             MacEulaReceipt? receipt = JsonSerializer.Deserialize<MacEulaReceipt>(File.ReadAllText(ReceiptPath));
             return receipt?.Format == 1 &&
                 receipt.Identifier == "MelteFen-EULA-1.3.0-mac-contact-2026-10-11" &&
-                receipt.DocumentSha256 == "83c8da133dd06dc4b3033dc6b415500b7a25f0fc49594332a9ae34c9fbdb5e5a" &&
+                receipt.DocumentSha256 == MacEulaPolicy.ExpectedSha256 &&
                 receipt.CustomerAuthority == _authority && receipt.AuthorizedRepresentative && receipt.Agreed &&
                 receipt.AcceptedUtc > DateTimeOffset.UnixEpoch
                     ? receipt : null;
@@ -51,7 +51,7 @@ public sealed class MacEulaAcceptanceService
         MacEulaReceipt receipt = new(
             1,
             "MelteFen-EULA-1.3.0-mac-contact-2026-10-11",
-            "83c8da133dd06dc4b3033dc6b415500b7a25f0fc49594332a9ae34c9fbdb5e5a",
+            MacEulaPolicy.ExpectedSha256,
             _authority, _name, DateTimeOffset.UtcNow, appVersion, true, true);
         Directory.CreateDirectory(Path.GetDirectoryName(ReceiptPath)!);
         string temp = ReceiptPath + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -28,19 +28,10 @@ public sealed partial class MainWindow : Window
         var packDate = Field("PACK DATE", _date); Grid.SetColumn(packDate, 2);
         lotDate.Children.Add(packDate);
         setup.Children.Add(lotDate);
-        var generate = Button("Generate preview", true); generate.Click += (_, _) => BuildPreview();
+        var generate = Button("Generate preview", true); generate.Click += (_, _) => GeneratePreview();
         setup.Children.Add(generate);
         setup.Children.Add(_calculated);
-        var guide = Button("Template guide"); guide.Click += async (_, _) =>
-        {
-            CustomerTemplateGuideService manuals = new(
-                _workspace.LotPrinting.CorporateStorage, _workspace.Catalog.All(),
-                _workspace.ProductionOutput);
-            var current = ((LabelTemplate?)_template.SelectedItem)?.TemplateId;
-            var choice = await TemplateManualsWindow.Choose(this, manuals, current);
-            if (choice?.Template is not null)
-                _template.SelectedItem = choice.Template;
-        };
+        var guide = Button("Template guide"); guide.Click += async (_, _) => await ShowTemplateGuide();
         setup.Children.Add(guide);
         columns.Children.Add(Card(setup));
 
@@ -63,7 +54,7 @@ public sealed partial class MainWindow : Window
         outputStack.Children.Add(_previewNote);
         outputStack.Children.Add(_labelLicense);
         _saveProof.IsEnabled=false;
-        _saveProof.Click+=async(_,_)=>await SavePdfAndPrint();
+        _saveProof.Click+=async(_,_)=>await SaveProofAsync();
         outputStack.Children.Add(_saveProof);
         outputStack.Children.Add(LabelPrinterControls());
         outputStack.Children.Add(new Border { Height = 1, Background = Brush("#E3EAE4"), Margin = new(0, 4) });
@@ -76,6 +67,15 @@ public sealed partial class MainWindow : Window
         c.Children.Add(columns);
         bool? wide=null; SizeChanged+=(_,_)=>ApplyLabelColumns();ApplyLabelColumns();
         return Scroll(c);
+        void ApplyLabelColumns()
+        {
+            bool now = Bounds.Width is 0 or >= 1200;
+            if (wide == now) return;
+            wide = now;
+            columns.ColumnDefinitions = new(now ? "*,16,*,16,1.45*" : "*,16,*");
+            columns.RowDefinitions = new(now ? "Auto" : "Auto,16,Auto");
+            Grid.SetColumn(previewCard, now ? 4 : 0); Grid.SetRow(previewCard, now ? 0 : 2); Grid.SetColumnSpan(previewCard, now ? 1 : 3);
+        }
     }
     Control BuildProducts()
     {
@@ -154,7 +154,7 @@ public sealed partial class MainWindow : Window
         _labelProduct.ItemsSource = productsView;
         _labelProduct.SelectedItem = productsView.FirstOrDefault(p => p.Id == productId) ??
             productsView.FirstOrDefault();
-        var packs = _workspace.Repository.GetProductConfigurations()
+        var packs = _workspace.Repository.GetProductConfigurations(false)
             .Where(p=>p.ProductId==(_labelProduct.SelectedItem as Product)?.Id).ToList();
         _labelPack.ItemsSource = packs;
         _labelPack.SelectedItem = packs.FirstOrDefault(p => p.Id == packId) ?? packs.FirstOrDefault();

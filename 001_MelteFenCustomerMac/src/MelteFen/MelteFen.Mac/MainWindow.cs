@@ -10,9 +10,11 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using MelteFen.Licensing;
 using MelteFen.Application;
 using MelteFen.Domain;
+using MelteFen.Printing;
 using System.Text.Json;
 using System.Net.Http;
 namespace MelteFen.Mac
@@ -89,8 +91,8 @@ namespace MelteFen.Mac
         private TextBlock _historyEmpty = Text("No history yet. Create a PDF proof or print a label to start.", 14, "#65766C");
         private Button _historyDetails = Button("View details", true);
         private Button _historyExport = Button("Export CSV", false);
-        private List<PrintJob> _historyJobs = new List<PrintJob>();
-        private List<PrintJob> _visibleHistory = new List<PrintJob>();
+        private IList<PrintJob> _historyJobs = new List<PrintJob>();
+        private IList<PrintJob> _visibleHistory = new List<PrintJob>();
         private Button _historyPrevious = Button("Newer records", false);
         private Button _historyNext = Button("Older records", false);
         private CheckBox _showClearedHistory = new CheckBox { Content = "Show cleared history" };
@@ -150,7 +152,25 @@ namespace MelteFen.Mac
         private Button _testPrinter = Button("Print 1 alignment label", true);
         private Button _printLabel = Button("Print 1 development label", true);
         private TextBox _labelQuantity = new TextBox { Text = "1", Watermark = "1–10,000", HorizontalAlignment = HorizontalAlignment.Stretch };
-        private List<MacPrinterQueue> _discoveredQueues = new List<MacPrinterQueue>();
+        private IList<MacPrinterQueue> _discoveredQueues = new List<MacPrinterQueue>();
+        private readonly DevelopmentWorkspace _workspace;
+        private Control _labelsPage, _productsPage, _aboutPage, _lotPage, _historyPage, _printersPage, _companiesPage, _ownerPage, _supportPage, _workspaceShell, _activationField;
+        private Control? _licenseLockPage, _ownerLockedCard, _ownerUnlockedCard;
+        private Border? _statusNotice;
+        private DispatcherTimer? _statusTimer;
+        private DispatcherTimer _ownerTimer, _customerTimer, _workspaceAccessTimer;
+        private Bitmap? _bitmap;
+        private PdfLabelDocument? _proof;
+        private string? _proofKey, _productBaseline, _packBaseline, _companyBaseline, _licenseBaseline, _lastLicenseState, _selectedProductCompanyId;
+        private bool _allowClose, _loading, _loadingCompanies, _loadingCompanyEditor, _loadingHistory, _loadingPrinters, _refreshingLot;
+        private bool _outputBusy, _printerBusy, _lotBusy, _ownerBusy, _customerBusy, _quantityConfirmationOpen, _workspaceLocked, _ownerWasUnlocked;
+        private int _queueReads, _queueRequestGeneration, _historyPageIndex;
+        private long _latestQueueJob, _lastLotProofId, _editingPrinterId, _qrPackId;
+        private Product? _editingProduct;
+        private ProductConfiguration? _editingPack;
+        private LicensedCompany? _editingCompany;
+        private LicenseRecord? _editingLicense;
+        private MacHistorySnapshot? _historySnapshot;
 
         public MainWindow(DevelopmentWorkspace workspace)
         {

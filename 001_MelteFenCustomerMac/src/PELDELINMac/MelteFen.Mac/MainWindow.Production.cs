@@ -234,21 +234,10 @@ public sealed partial class MainWindow
                     ("Physical output", job.Status is "Confirmed Printed" or "Confirmed Not Printed" or "Confirmed Partially Printed" ? job.Status : "Not confirmed"));
                 var queueStatus = Text("", 13, "#53665C");
                 var checkQueue = Button("Check Mac queue status");
-                checkQueue.Click += async (_, _) =>
-                {
-                    queueStatus.Text = "Checking Mac queue…";
-                    try
-                    {
-                        queueStatus.Text = await _workspace.CheckMacQueueAsync(job.Id, CancellationToken.None);
-                    }
-                    catch (Exception exception)
-                    {
-                        queueStatus.Text = "Mac queue status could not be checked: " + exception.Message;
-                    }
-                };
+                checkQueue.Click += (_, _) => CheckQueue(checkQueue, queueStatus, job.Id);
                 page.Children.Add(checkQueue);
                 page.Children.Add(queueStatus);
-                page.Children.Add(PrintQueueCard(job.Id, dialog, attemptRecoveryReview: true));
+                page.Children.Add(PrintQueueCard(job.Id, dialog, allowRecovery: true));
             }
             AddHistorySection(page, "Historical lineage",
                 ("Created as reprint", job.IsReprint ? "Yes" : "No"),

@@ -116,9 +116,7 @@ public sealed class CommonCustomerWindow : Window
                 Window target = CustomerAppWindows.Create(
                     Program.DataDirectory,
                     c.Configuration,
-                    started: false,
-                    useCommonLicense: true,
-                    catalogPath: _store.CatalogPath(c));
+                    customerCatalogPath: _store.CatalogPath(c));
                 if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d) d.MainWindow = target;
                 target.Show(); Close();
             }

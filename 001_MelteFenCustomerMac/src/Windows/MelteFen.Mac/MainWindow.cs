@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
         private readonly bool _forLot;
         public event Action? Changed;
         public JobQrMode Mode => (_mode.SelectedItem as QrChoice)?.Mode ?? JobQrMode.ProductDefault;
-        public string? Payload => Mode == JobQrMode.CustomText ? _payload.Text : null;
+        public string? Payload => Mode == JobQrMode.Custom ? _payload.Text : null;
 
         public JobQrEditor(bool forLot)
         {
@@ -146,10 +146,10 @@ public sealed partial class MainWindow : Window
             Spacing = 10;
             _mode.ItemsSource = new[] {
                 new QrChoice(JobQrMode.ProductDefault, "Use product default"),
-                new QrChoice(JobQrMode.Disabled, "No QR for this job"),
-                new QrChoice(JobQrMode.MatchMainGtinGs1, "Match main barcode (GS1 QR)"),
-                new QrChoice(JobQrMode.GeneratedGs1DigitalLink, "GS1 Digital Link QR"),
-                new QrChoice(JobQrMode.CustomText, "Custom QR text / URL")
+                new QrChoice(JobQrMode.None, "No QR for this job"),
+                new QrChoice(JobQrMode.MatchMainBarcode, "Match main barcode (GS1 QR)"),
+                new QrChoice(JobQrMode.DigitalLink, "GS1 Digital Link QR"),
+                new QrChoice(JobQrMode.Custom, "Custom QR text / URL")
             };
             _mode.SelectedIndex = 0;
             Children.Add(Field(forLot ? "QR FOR THIS LOT" : "QR FOR THIS JOB", _mode));
@@ -173,13 +173,13 @@ public sealed partial class MainWindow : Window
 
         private void Present()
         {
-            _payload.IsVisible = Mode == JobQrMode.CustomText;
+            _payload.IsVisible = Mode == JobQrMode.Custom;
             _help.Text = Mode switch
             {
                 JobQrMode.ProductDefault => "Uses the QR text or URL saved with this pack.",
-                JobQrMode.Disabled => "Omits QR for this job without changing the saved product.",
-                JobQrMode.MatchMainGtinGs1 => "This job's GTIN, pack date and lot as GS1 QR. This is not a Data Matrix symbol.",
-                JobQrMode.GeneratedGs1DigitalLink => "Automatically creates a GS1 Digital Link URL from the GTIN, lot and pack date. This does not configure a company website or guarantee a working web page.",
+                JobQrMode.None => "Omits QR for this job without changing the saved product.",
+                JobQrMode.MatchMainBarcode => "This job's GTIN, pack date and lot as GS1 QR. This is not a Data Matrix symbol.",
+                JobQrMode.DigitalLink => "Automatically creates a GS1 Digital Link URL from the GTIN, lot and pack date. This does not configure a company website or guarantee a working web page.",
                 _ => "Prints the exact text or URL entered here. Use the retailer's required inventory value. This changes only this job."
             };
             _help.Text += _forLot ? " Carton / Pallet only. Preview each pack; New lot / Clear resets this choice." : " Carton / Pallet only. Switching packs resets this choice.";

@@ -9,12 +9,12 @@ using Avalonia.Media;
 using MelteFen.Domain;
 namespace MelteFen.Mac;
 public sealed partial class MainWindow {
-void OpenSafety(){var dialog=new Window{Title="Safe Print Resolution",Width=980,Height=760,WindowStartupLocation=WindowStartupLocation.CenterOwner};
+async Task OpenSafety(Window? owner=null,long? recordId=null){var dialog=new Window{Title="Safe Print Resolution",Width=980,Height=760,WindowStartupLocation=WindowStartupLocation.CenterOwner};
  dialog.Closing+=(_,e)=>{if(_printerBusy)e.Cancel=true;};
  var jobs=new ComboBox{Height=48,Width=720,MaxDropDownHeight=320};
  var confirm=new CheckBox{Content="I verified the printer and Mac queue manually. This action only records my findings."};
  var reason=new TextBox{Watermark="Required audit note",Height=86,TextWrapping=Avalonia.Media.TextWrapping.Wrap,AcceptsReturn=true};
- var count=new NumericUpDown{Minimum=1,Maximum=MacPrintingService.MaximumLabelQuantity,Width=150,Height=48};
+ var count=new NumericUpDown{Minimum=1,Maximum=MacCupsBackend.MaximumQuantity,Width=150,Height=48};
  var outcome=new ComboBox{Width=360,Height=48};outcome.ItemsSource=new[]{"Outcome Still Unknown","Confirmed Not Printed","Confirmed Partially Printed","Retry Safely"};
  var details=new TextBlock{TextWrapping=Avalonia.Media.TextWrapping.Wrap};
  var message=new TextBlock{TextWrapping=Avalonia.Media.TextWrapping.Wrap};
@@ -39,9 +39,10 @@ void OpenSafety(){var dialog=new Window{Title="Safe Print Resolution",Width=980,
   if(!(await gate.ShowDialog<bool>(dialog))) return;try{retry.IsEnabled=false;_printerBusy=true;var result=await Task.Run(()=>_workspace.Printing.RetryRemaining(row.JobKey,true));message.Text=result.Message;Reload(row.JobKey);RefreshHistory();}catch(Exception ex){_workspace.Diagnostics.Error("Printing","Authorized retry",ex,row.OriginalJobId);message.Text=ex.Message;}finally{_printerBusy=false;Show();}}
  jobs.Padding=new Thickness(18,15,18,15);jobs.FontSize=13;save.Height=48;save.MinWidth=220;save.Padding=new Thickness(18,12,18,12);retry.Height=48;retry.MinWidth=190;retry.Padding=new Thickness(18,12,18,12);queue.Height=48;queue.MinWidth=230;queue.Padding=new Thickness(18,12,18,12);
  jobs.SelectionChanged+=(_,__)=>Show();outcome.SelectionChanged+=(_,__)=>{confirm.IsChecked=false;countField.IsVisible=outcome.SelectedItem as string=="Confirmed Partially Printed";};count.ValueChanged+=(_,__)=>confirm.IsChecked=false;save.Click+=ResolveClick;queue.Click+=QueueClick;retry.Click+=RetryClick;
- Reload();Show();
+ Reload(recordId is {} id&&_workspace.Repository.GetPrintJob(id) is {} record?MacPrintSafety.Key(record):null);Show();var empty="";
  var actions=new StackPanel{Orientation=Avalonia.Layout.Orientation.Horizontal,HorizontalAlignment=Avalonia.Layout.HorizontalAlignment.Right,Spacing=8,Children={queue,retry,save}};
- var actionPanel=new Border{Background=Brush.Parse("#F4F8F2"),BorderBrush=Brush.Parse("#C9D9C5"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(8),Padding=new Thickness(14,12,14,12),Child=actions};
+ var actionPanel=new Border{Background=Brush("#F4F8F2"),BorderBrush=Brush("#C9D9C5"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(8),Padding=new Thickness(14,12,14,12),Child=actions};
  dialog.Content=new ScrollViewer{Content=new StackPanel{Spacing=12,Margin=new Avalonia.Thickness(24),Children={Panel("Outcome Needs Confirmation",jobs,empty),Panel("Selected Print",new ScrollViewer{Content=details},empty),Panel("Answer Required",confirm,countField,outcome,reason),actionPanel,message}}};
- dialog.ShowDialog(this);}
+ await dialog.ShowDialog(owner??this);}
+ static Border Panel(string title,params object[] rows){var panel=new StackPanel{Spacing=8};panel.Children.Add(Text(title,18,"#173D2C",FontWeight.SemiBold));foreach(var row in rows)panel.Children.Add(row as Control??Text(row.ToString()!,13,"#53665C"));return Card(panel);}
 }

@@ -8,5 +8,5 @@ public static class MacEulaPolicy
         "MelteFen-EULA-1.3.0-mac-contact-2026-10-11";
 
     public const string ExpectedSha256 =
-        "83c8da133dd06dc4b3033dc6b415500b7a25f0fc49594332a9ae34c9fbdb5e5a";
+        "fe4ef4a07965b279209372240705a23eccb0f645a0be94fb00775ea1461a6392";
 }

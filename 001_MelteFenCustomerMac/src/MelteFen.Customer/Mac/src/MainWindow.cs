@@ -82,23 +82,23 @@ public sealed partial class MainWindow : Window
         page.Children.Add(_ownerState);page.Children.Add(_licenseSummary);
         _ownerLocked.Children.Add(Field("OWNER PASSWORD",_ownerPassword));
         _ownerLocked.Children.Add(_unlockOwner);
-        _ownerLocked.Children.Add(Text("This is the Windows application's existing Owner password. Operators cannot create, change or reset it here. Setup stores this Mac's security record in your login Keychain; database backups do not include it.",13));
+        _ownerLocked.Children.Add(Text("This is the Windows application's existing Owner password. Operators cannot create, change or reset it here. Setup stores this Mac's security record in your login Keychain; database backups do not include it.",13,"#53665C"));
         var check=Button("Check Keychain access",false);
         _ownerLocked.Children.Add(check);
-        check.Click+=(_,_)=>SetStatus(_workspace.Owner.CheckMacAccess().Message);
+        check.Click+=(_,_)=>ToggleOwner(check);
         _unlockOwner.Click+=async(_,_)=>await UnlockOwner();
         _ownerPassword.KeyDown+=(_,e)=>{if(e.Key==Avalonia.Input.Key.Enter){e.Handled=true;_=UnlockOwner();}};
         _ownerLockedCard=Card(_ownerLocked);
         page.Children.Add(_ownerLockedCard);
         var lockButton=Button("Lock Owner controls",false);lockButton.Click+=(_,_)=>{_workspace.Owner.Lock();RefreshOwner();SetStatus("Owner controls locked.");};
         _ownerUnlocked.Children.Add(lockButton);
-        _ownerUnlocked.Children.Add(Text("Owner session lasts 15 minutes. Regular label work does not need an unlocked owner session once Mac security is configured.",13));
+        _ownerUnlocked.Children.Add(Text("Owner session lasts 15 minutes. Regular label work does not need an unlocked owner session once Mac security is configured.",13,"#53665C"));
         _ownerUnlocked.Children.Add(_licenseActive);
         var grid=new Grid{ColumnDefinitions=new ColumnDefinitions("*,16,*")};
         grid.Children.Add(Field("LICENSE TYPE",_licenseType));var term=Field("TERM",_licenseTerm);Grid.SetColumn(term,2);grid.Children.Add(term);
         _ownerUnlocked.Children.Add(grid);
         _ownerUnlocked.Children.Add(Field("EXPIRATION DATE (UTC, VALID THROUGH THIS DATE)",_licenseExpiry));
-        _licenseTerm.SelectionChanged+=(_,_)=>_licenseExpiry.IsEnabled=MelteFen.Domain.LicenseRules.RequiresExpiration((MelteFen.Domain.LicenseTermType)_licenseTerm.SelectedItem!);
+        _licenseTerm.SelectionChanged+=LicenseTermChanged;
         _ownerUnlocked.Children.Add(Field("MAXIMUM COMPANY SLOTS",_companyLimit));
         _ownerUnlocked.Children.Add(Field("OWNER NOTES",_licenseNotes));
         var actions=new StackPanel{Orientation=Orientation.Horizontal,Spacing=12};
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
         _ownerUnlocked.Children.Add(actions);
         save.Click+=async(_,_)=>await SaveLicense();
         reload.Click+=(_,_)=>LoadLicense();
-        _ownerUnlocked.Children.Add(Text("Company names, activation and slot release are under Companies. Deactivated companies still use a slot. Released identities remain in History.",13));
+        _ownerUnlocked.Children.Add(Text("Company names, activation and slot release are under Companies. Deactivated companies still use a slot. Released identities remain in History.",13,"#53665C"));
         _ownerUnlocked.Children.Add(Field("LICENSING AUDIT · MOST RECENT 200 EVENTS (UTC)",_ownerAudit));
         _ownerUnlockedCard=Card(_ownerUnlocked);
         page.Children.Add(_ownerUnlockedCard);
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         }
         _lastLicenseState=licenseState;
         _unlockOwner.Content=state.BootstrapAllowed?"Set up this Mac and unlock":"Unlock Owner controls";
-        _unlockOwner.IsEnabled=!_ownerBusy&&(state.State==OwnerSecurityState.Available||state.BootstrapAllowed);
+        _unlockOwner.IsEnabled=!_ownerBusy&&(state.State==OwnerSecurityState.Configured||state.BootstrapAllowed);
         _ownerPassword.IsEnabled=_unlockOwner.IsEnabled;
         if(unlocked&&(load&&!LicenseDirty||!_ownerWasUnlocked))LoadLicense();
         if(!unlocked)
@@ -186,10 +186,10 @@ public sealed partial class MainWindow : Window
             if(_editingLicense==null)return;
             var record=_editingLicense.Clone();record.Active=_licenseActive.IsChecked==true;
             record.LicenseType=(LicenseType)_licenseType.SelectedItem!;record.TermType=(LicenseTermType)_licenseTerm.SelectedItem!;
-            record.ExpirationDateUtc=record.TermType==LicenseTermType.FixedDuration?_licenseExpiry.SelectedDate?.Date:null;
+            record.ExpirationDateUtc=record.TermType==LicenseTermType.Expiring?_licenseExpiry.SelectedDate?.Date:null;
             var requestedLimit=_companyLimit.Value??0m;if(requestedLimit!=decimal.Truncate(requestedLimit))throw new InvalidOperationException("Enter a whole number of company slots.");
             record.MaximumCompanyCount=(int)requestedLimit;record.Notes=_licenseNotes.Text;
-            if(record.TermType==LicenseTermType.FixedDuration&&record.ExpirationDateUtc==null)throw new InvalidOperationException("Choose an expiration date.");
+            if(record.TermType==LicenseTermType.Expiring&&record.ExpirationDateUtc==null)throw new InvalidOperationException("Choose an expiration date.");
             var term=record.TermType!=LicenseTermType.Perpetual?"Expires "+record.ExpirationDateUtc?.ToString("yyyy-MM-dd")+" UTC":"Perpetual";
             if(!await ConfirmOwnerAction("Save license",(record.Active?"Active":"Inactive")+" · "+record.LicenseType+" · "+term+"\nMaximum companies: "+record.MaximumCompanyCount+"\n\nThese settings apply immediately to new output. Earlier History is retained.","Save license"))return;
             RequireCompanyEditReady();

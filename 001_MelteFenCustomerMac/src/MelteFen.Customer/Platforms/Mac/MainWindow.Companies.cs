@@ -3,6 +3,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using MelteFen.Domain;
 
 namespace MelteFen.Mac
@@ -291,7 +292,7 @@ namespace MelteFen.Mac
             _reviewedBackup = null;
             try
             {
-                await BackupWork(async () => _reviewedBackup = await System.Threading.Tasks.Task.Run(() => _workspace.Backups.Validate(path)));
+                await BackupWork(async () => _reviewedBackup = await System.Threading.Tasks.Task.Run(() => _workspace.Backups.Inspect(path)));
                 _backupDetails.Text = System.IO.Path.GetFileName(path) + "\n" + _reviewedBackup.Summary +
                     "\nSaved: " + _reviewedBackup.ModifiedUtc.ToLocalTime().ToString("g") + " · " +
                     (_reviewedBackup.Bytes / 1024.0).ToString("N0") + " KB\nBackup verified for this installation." +

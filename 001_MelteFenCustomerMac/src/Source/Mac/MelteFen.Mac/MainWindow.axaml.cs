@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
         finally { check.IsEnabled = true; }
     }
 
-    private async void ExportHistoryDocument(MacPrintJob job, Window dialog)
+    private async void ExportHistoryDocument(PrintJob job, Window dialog)
     {
         try
         {
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var assessment = await Task.Run(() => _workspace.Owner.CheckKeychainAccess());
-            SetStatus(assessment.Message, assessment.State == OwnerSecurityState.Ready);
+            SetStatus(assessment.Message, assessment.State != OwnerSecurityState.Configured);
             RefreshOwner(true);
         }
         catch (Exception ex) { _workspace.Diagnostics.Error("Application", "MainWindow.Owner", ex); SetStatus(ex.Message, true); }
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
                 var id = jobId.Value;
                 var track = await Task.Run(() => main._workspace.Printing.TrackJob(id));
                 if (closed || generation != main._queueRequestGeneration) return;
-                main.ApplyQueueTrack(track);
+                ApplyQueueTrack(track);
                 lastError = null;
             }
             catch (Exception ex)
@@ -167,6 +167,14 @@ public sealed partial class MainWindow : Window
             }
         }
 
+        void ApplyQueueTrack(MacTrackedPrint track)
+        {
+            remaining.IsVisible = true;
+            summary.Text = $"{main.HistoryJobLabel(track.JobId)} · {track.Quantity:N0} tags requested\n{track.Printer} · {track.Receipt ?? "No queue receipt"}\n{track.Queue.State}";
+            detail.Text = track.Queue.Detail + "\nPhysical outcome: " + track.Outcome;
+            polling = track.Queue.CanCancel;
+        }
+
         public async void RefreshClicked(object? _, RoutedEventArgs __)
         {
             await RefreshAsync();
@@ -175,7 +183,7 @@ public sealed partial class MainWindow : Window
         public async void ResumeClicked(object? _, RoutedEventArgs __)
         {
             if (reading || main._printerBusy || main._outputBusy) return;
-            await main.ShowPrintRecovery(owner, fixedId ?? (main._latestQueueJob <= 0 ? null : (long?)main._latestQueueJob));
+            await main.OpenSafety(owner, fixedId ?? (main._latestQueueJob <= 0 ? null : (long?)main._latestQueueJob));
         }
 
         public async void TimerTick(object? _, EventArgs __)

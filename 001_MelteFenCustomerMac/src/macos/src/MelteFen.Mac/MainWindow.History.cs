@@ -19,7 +19,7 @@ public sealed partial class MainWindow
             ? "PDF proofs are saved files. Submitted jobs have been sent to the printer; check the printer to confirm output."
             : "“PDF proof” and “Development proof” are PDF only. “Submitted” means the Mac queue accepted a label; physical output is not confirmed."));
         var recovery = Button("Print outcome & recovery");
-        recovery.Click += async (_, _) => await ShowPrintRecovery();
+        recovery.Click += async (_, _) => await OpenSafety();
         var historyActions = new WrapPanel { Orientation = Orientation.Horizontal };
         recovery.Margin = new(0, 0, 12, 8);
         _clearPrintHistory.Margin = new(0, 0, 12, 8);

@@ -63,29 +63,6 @@ public sealed partial class MainWindow : Window
         });
     }
 
-    async Task SaveProof()
-    {
-        if (_proof is null)
-            return;
-        try
-        {
-            ClearStatus();
-            var proof = _proof;
-            await _workspace.PerformPrinterOperation(() => _workspace.Printing.AcceptProof(proof));
-            InvalidateProof();
-            _proofKey = null;
-            ReloadRecent();
-            RequestRefresh();
-            SetStatus("Print saved to History. Its record and proof image are available.", false);
-        }
-        catch (Exception exception)
-        {
-            _workspace.Diagnostics.Error("Application", "MainWindow", exception, _workspace.ServiceAvailable ? null : _workspace.LocalJob?.JobId);
-            var message = exception is LicenseAccessException ? exception.Message.Replace("print job", "print", StringComparison.OrdinalIgnoreCase) : "Unable to save the print to History. The label remains available.";
-            SetStatus(message, true);
-        }
-    }
-
     async Task SelectProduct()
     {
         if (_loading)
@@ -147,7 +124,7 @@ public sealed partial class MainWindow : Window
         _upc.Text = p?.Upc ?? "";
         _organic.Text = p?.OrganicDesignation ?? "";
         _packActive.IsChecked = p?.Active ?? true;
-        _identifier.SelectedIndex = p?.BasicCaseIdentifierMode == BasicCaseIdentifierMode.SharedCaseId ? 1 : 0;
+        _identifier.SelectedIndex = p?.BasicCaseIdentifierMode == BasicCaseIdentifierMode.Upc ? 1 : 0;
         var options = new List<LabelTemplate> { new() { TemplateId = "", Name = "Use customer / application default" } };
         options.AddRange(_workspace.ActiveTemplates);
         var selectedTemplate = p?.DefaultTemplateId ?? "";
@@ -201,7 +178,7 @@ public sealed partial class MainWindow : Window
             p.Upc = _upc.Text;
             p.OrganicDesignation = _organic.Text;
             p.Active = _packActive.IsChecked == true;
-            p.BasicCaseIdentifierMode = _identifier.SelectedIndex == 1 ? BasicCaseIdentifierMode.SharedCaseId : BasicCaseIdentifierMode.DistinctSerialNumber;
+            p.BasicCaseIdentifierMode = _identifier.SelectedIndex == 1 ? BasicCaseIdentifierMode.Upc : BasicCaseIdentifierMode.Plu;
             ApplyPackDefaults(p);
             if (!new[] { "USA", "US", "MEX", "MX", "CAN", "CA" }.Contains(p.CountryOfOrigin))
                 throw new InvalidOperationException("Choose USA, MEX or CAN for country of origin.");
