@@ -27,7 +27,7 @@ public sealed partial class MainWindow
                 var files = await StorageProvider.OpenFilePickerAsync(new()
                 {
                     Title = "Apply signed renewal", AllowMultiple = false,
-                    FileTypeFilter = [new("PELDELIN license") { Patterns = ["*.torledex"] }]
+                    FileTypeFilter = [new("PELDELIN license") { Patterns = ["*.ptilicense"] }]
                 });
                 if (files.Count == 0) return;
                 _workspace.CustomerLicense.ApplySignedRenewalFile(

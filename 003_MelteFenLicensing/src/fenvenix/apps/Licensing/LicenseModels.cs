@@ -34,6 +34,11 @@ public sealed record ActivationRequest(
     string DeviceName,
     string Nonce);
 
+public sealed record StatusRequest(
+    string InstallationId,
+    string DeviceSecret,
+    string Nonce);
+
 public sealed record RenewalRequest(
     string InstallationId,
     string Nonce);
