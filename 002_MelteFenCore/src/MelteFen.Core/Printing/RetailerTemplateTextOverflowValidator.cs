@@ -105,7 +105,7 @@ public sealed class RetailerTemplateTextOverflowValidator
     private static void CheckWrapped(ICollection<string> errors, LabelTemplateTextRegion? region, string? value, string templateName)
     {
         if (region is null) return;
-        WalmartTextLayout layout = WalmartTextLayoutEngine.Fit(region, value);
+        WrappedTemplateText layout = WalmartTextLayoutEngine.Fit(region, value);
         if (layout.Overflow)
         {
             errors.Add(region.Name + " is too long for the selected " + templateName + " template. " +
@@ -116,7 +116,7 @@ public sealed class RetailerTemplateTextOverflowValidator
     private static void CheckResponsive(ICollection<string> errors, LabelTemplateTextRegion? region, string? value, string templateName)
     {
         if (region is null) return;
-        WalmartTextLayout layout = WalmartTextLayoutEngine.FitResponsive(region, value);
+        WrappedTemplateText layout = WalmartTextLayoutEngine.FitResponsive(region, value);
         if (layout.Overflow)
         {
             errors.Add(region.Name + " is too long for the selected " + templateName + " template. " +

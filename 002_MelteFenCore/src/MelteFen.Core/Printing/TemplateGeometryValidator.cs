@@ -294,7 +294,7 @@ public sealed class TemplateGeometryValidator
     {
         if (region is null)
             return;
-        WalmartTextLayout layout = WalmartTextLayoutEngine.Fit(region, value);
+        WrappedTemplateText layout = WalmartTextLayoutEngine.Fit(region, value);
         foreach (FittedTemplateText line in layout.Lines)
             AddFitted(result, name, line, Rect(region), null);
     }
@@ -303,7 +303,7 @@ public sealed class TemplateGeometryValidator
     {
         if (region is null)
             return;
-        WalmartTextLayout layout = WalmartTextLayoutEngine.FitResponsive(region, value);
+        WrappedTemplateText layout = WalmartTextLayoutEngine.FitResponsive(region, value);
         foreach (FittedTemplateText line in layout.Lines)
             AddFitted(result, name, line, Rect(region), null);
     }

@@ -396,7 +396,7 @@ public static class TemplateGeometryMetrics
         get { var b = SafeBounds; return new Rectangle(b.X, b.Y, b.Width - 1, b.Height - 1); }
     }
 
-    public static string CleanText(string? value, int maximumLength)
+    public static string CleanText(string? value, int maximumLength = int.MaxValue)
     {
         if (string.IsNullOrWhiteSpace(value)) return string.Empty;
         var sb = new StringBuilder();
