@@ -25,7 +25,7 @@ public sealed class TemplateProfile
     public ValidationPolicy ValidationPolicy { get; set; }
     public TemplateProvenance Provenance { get; set; }
     public ProductionAvailabilityStatus ProductionAvailability { get; set; }
-    public bool IsProductionPrintable { get { return ProductionAvailability == ProductionAvailabilityStatus.ProductionAvailableStrict || ProductionAvailability == ProductionAvailabilityStatus.ProductionAvailableWithStandardsNote; } }
+    public bool IsProductionPrintable { get { return ProductionAvailability == ProductionAvailabilityStatus.ProductionAvailableStrict || ProductionAvailability == ProductionAvailabilityStatus.ProductionAvailableWithStandardsNote || ProductionAvailability == ProductionAvailabilityStatus.LegacyProductionAvailable; } }
 }
 
 public sealed class BuyerProfile
