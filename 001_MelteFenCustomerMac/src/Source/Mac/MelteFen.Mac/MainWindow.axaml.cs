@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var assessment = await Task.Run(() => _workspace.Owner.CheckKeychainAccess());
-            SetStatus(assessment.Message, assessment.State != OwnerSecurityState.Configured);
+            SetStatus(assessment.Message, assessment.State == OwnerSecurityState.Configured);
             RefreshOwner(true);
         }
         catch (Exception ex) { _workspace.Diagnostics.Error("Application", "MainWindow.Owner", ex); SetStatus(ex.Message, true); }
