@@ -19,9 +19,7 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        MacDiagnosticLog.Current = new(Path.Combine(
-                [Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
-                    , "Library", "Logs", "Sample Vendor", "PELDELIN Tag Print"]));
+        MacDiagnosticLog.Current = new(MacDiagnosticLog.StartupDirectory);
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
             if (e.ExceptionObject is Exception ex)
