@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
+using Avalonia.Controls.Platform;
 using Avalonia.Threading;
 using MelteFen.Domain;
 using Xunit;
@@ -16,14 +17,15 @@ namespace MelteFen.Mac.Tests;
 public class WindowsTests
 {
     // The app writes under ~/Library: every window test runs in its own temporary home.
-    static readonly string Home = Directory.CreateTempSubdirectory("peldelin-home-").FullName;
-    static Window? opened;
+    internal static readonly string Home = Directory.CreateTempSubdirectory("peldelin-home-").FullName;
+    internal static Window? opened;
 
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("HOME", Home);
         Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened = window);
-        return AppBuilder.Configure<MacApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<MacApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .With<IStorageProviderFactory>(new Picker());
     }
 
     [AvaloniaFact]
@@ -66,12 +68,12 @@ public class WindowsTests
         main.Close();
     }
 
-    static T Show<T>(T window) where T : Window { window.Show(); return window; }
+    internal static T Show<T>(T window) where T : Window { window.Show(); return window; }
 
-    static Button Find(Window window, string text) =>
+    internal static Button Find(Window window, string text) =>
         window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
 
-    static void Click(Window window, string text)
+    internal static void Click(Window window, string text)
     {
         Find(window, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
