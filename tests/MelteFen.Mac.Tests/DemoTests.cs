@@ -40,7 +40,7 @@ public class DemoTests
         {
             template.SelectedItem = item;
             Click(main, "Template guide");
-            Assert.True(Shows(Dialog(main), ((LabelTemplate)item!).Name));
+            Assert.True(Shows(Dialog(main), ((LabelTemplate)item!).Name!));
             Click(Dialog(main), "Close guide");
             Click(main, "Generate preview");
             Assert.Equal("", Status(main));
