@@ -63,7 +63,7 @@ public class DemoTests
             Assert.True(Shows(main, "Private-label UPC: 036000291452"));
         }
         var pdf = Saved(main, "Save DEMO label PDF", "label.pdf");
-        Assert.Equal("PDF saved. No print job was submitted.", Status(main));
+        Until(() => Status(main) == "PDF saved. No print job was submitted.");
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
         Assert.True(Shows(main, "DEMO label · Not for product use"));
         main.Close();
@@ -81,7 +81,7 @@ public class DemoTests
         Assert.True(Shows(Dialog(main), "DEMO label · Not for product use"));
         Click(Dialog(main), "Close");
         Click(main, "Create 1 proof");
-        Assert.Equal("PDF proof #1 recorded in History. No print job was submitted.", Status(main));
+        Until(() => Status(main) == "PDF proof #1 recorded in History. No print job was submitted.");
         Click(main, "View last proof");
         Assert.Single(Dialog(main).GetLogicalDescendants().OfType<Image>());
         Assert.True(Shows(Dialog(main), "LOT9"));
@@ -119,10 +119,11 @@ public class DemoTests
         Assert.Single(Dialog(main).GetLogicalDescendants().OfType<Image>());
         Assert.True(Shows(Dialog(main), "Traceability") && Shows(Dialog(main), "Stored PDF integrity"));
         var stored = Saved(Dialog(main), "Save stored proof PDF", "stored.pdf");
-        Assert.Equal(MacHistoryEvidence.GetStoredProof(workspace.Repository.GetPrintJob(101)!), File.ReadAllBytes(stored));
+        var proof = MacHistoryEvidence.GetStoredProof(workspace.Repository.GetPrintJob(101)!);
+        Until(() => { try { return proof.SequenceEqual(File.ReadAllBytes(stored)); } catch (IOException) { return false; } });
         Dialog(main).Close();
         var csv = Saved(main, "Export CSV", "history.csv");
-        Assert.Equal("1 History record exported.", Status(main));
+        Until(() => Status(main) == "1 History record exported.");
         Assert.Equal(2, File.ReadAllLines(csv).Length);
         Click(main, "Clear print history…");
         Dialog(main).GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
