@@ -232,7 +232,7 @@ public sealed class MacCupsBackend : IMacPrinterBackend, IMacQueueControl
     public MacQueueProgress InspectJob(string receipt, string expectedTitle)
     {
         var (queue, jobId) = ParseReceipt(receipt);
-        if (!Regex.IsMatch(expectedTitle ?? "", @"\APTI-[a-f0-9]{64}\z"))
+        if (!Regex.IsMatch(expectedTitle ?? "", @"\APELDELIN-[a-f0-9]{64}\z"))
             throw new InvalidOperationException("The job identity is unavailable.");
         var job = _jobs.Read(jobId);
         if (job is null)

@@ -1,0 +1,26 @@
+#!/usr/bin/env bash
+# Stand-in for the Mac printing host: sets up Debian's CUPS the way MacCupsBackend finds macOS's.
+# Run as root; idempotent. Installs cups-daemon and cups-client, the ioreg and usb backend stand-ins
+# beside it, makes cupsd listen on /private/var/run/cupsd and creates the raw queue ZD621 for a
+# USB Zebra ZD621 203 dpi. The printer stand-in writes each job to PRINTED (one file per job).
+set -euo pipefail
+here="$(cd "$(dirname "$0")" && pwd)"
+PRINTED=/var/spool/zd621
+SERIAL=D4J000TEST01
+if ! command -v cupsd >/dev/null || ! command -v lpadmin >/dev/null; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends cups-daemon cups-client
+fi
+install -m 0755 "$here/ioreg" /usr/sbin/ioreg
+install -m 0700 "$here/usb" /usr/lib/cups/backend/usb
+mkdir -p "$PRINTED" /private/var/run
+grep -qx 'Listen /private/var/run/cupsd' /etc/cups/cupsd.conf || echo 'Listen /private/var/run/cupsd' >> /etc/cups/cupsd.conf
+if ! lpstat -h /private/var/run/cupsd -r | grep -q "is running"; then
+    cupsd
+    for _ in $(seq 50); do lpstat -h /private/var/run/cupsd -r | grep -q "is running" && break; sleep 0.2; done
+fi
+lpadmin -h /private/var/run/cupsd -p ZD621 -E -m raw -D 'Zebra ZD621 (stand-in)' \
+    -v "usb://Zebra%20Technologies/ZTC%20ZD621-203dpi%20ZPL?serial=$SERIAL"
+cupsenable -h /private/var/run/cupsd ZD621
+cupsaccept -h /private/var/run/cupsd ZD621
+echo "CUPS on /private/var/run/cupsd, queue ZD621, jobs written to $PRINTED"
