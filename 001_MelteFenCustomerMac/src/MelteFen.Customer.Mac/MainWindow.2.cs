@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
             if (polling) schedule?.Invoke(false);
         };
         QueueSelectionChanged += onSelection;
-        panel.AttachedToVisualTree += (_, _) => timer.Start();
+        panel.AttachedToVisualTree += (_, _) => { closed = false; QueueSelectionChanged -= onSelection; QueueSelectionChanged += onSelection; timer.Start(); RefreshUi(); };
         panel.DetachedFromVisualTree += (_, _) => { closed = true; timer.Stop(); QueueSelectionChanged -= onSelection; };
         owner.Closed += (_, _) => { closed = true; timer.Stop(); QueueSelectionChanged -= onSelection; };
         owner.Closing += (_, e) => {
