@@ -3,6 +3,8 @@
 # Run as root; idempotent. Installs cups-daemon and cups-client, the ioreg and usb backend stand-ins
 # beside it, makes cupsd listen on /private/var/run/cupsd and creates the raw queue ZD621 for a
 # USB Zebra ZD621 203 dpi. The printer stand-in writes each job to PRINTED (one file per job).
+# Debian's libcups.so.2 is linked at /usr/lib/libcups.2.dylib: it stands in for the Mac's libcups,
+# which MacCupsJobReader loads there to read a job's queue status.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 PRINTED=/var/spool/zd621
@@ -13,6 +15,7 @@ if ! command -v cupsd >/dev/null || ! command -v lpadmin >/dev/null; then
 fi
 install -m 0755 "$here/ioreg" /usr/sbin/ioreg
 install -m 0700 "$here/usb" /usr/lib/cups/backend/usb
+ln -sf "/usr/lib/$(uname -m)-linux-gnu/libcups.so.2" /usr/lib/libcups.2.dylib
 mkdir -p "$PRINTED" /private/var/run
 grep -qx 'Listen /private/var/run/cupsd' /etc/cups/cupsd.conf || echo 'Listen /private/var/run/cupsd' >> /etc/cups/cupsd.conf
 if ! lpstat -h /private/var/run/cupsd -r | grep -q "is running"; then

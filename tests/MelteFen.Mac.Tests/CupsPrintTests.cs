@@ -36,5 +36,26 @@ public class CupsPrintTests : IDisposable
         var safety = workspace.Printing.Safety.Get(MacPrintSafety.Key(job));
         Assert.Equal((job.Id, 3), (safety.OriginalJobId, safety.Job.Quantity));
         Assert.StartsWith(receipt, workspace.Printing.CheckJob(job.Id));
+        // The queue status comes back through MacCupsJobReader (libcups at the Mac's path).
+        for (var i = 0; i < 100 && workspace.Printing.TrackJob(job.Id).Queue.State != "Finished in Mac queue"; i++) Thread.Sleep(100);
+        Assert.Equal("Finished in Mac queue", workspace.Printing.TrackJob(job.Id).Queue.State);
+    }
+
+    [Fact]
+    public void DemoAlignmentLabelReachesTheZebraQueueMarkedAsDemo()
+    {
+        using var workspace = new DevelopmentWorkspace(Path.Combine(_root, PublicDemoWorkspace.FolderName), publicDemo: true);
+        var printer = new PrinterConfiguration { FriendlyName = "Packhouse Zebra", WindowsPrinterName = "ZD621", Active = true, IsDefault = true };
+        workspace.Printing.SaveProfile(printer);
+
+        var outcome = workspace.Printing.PrintAlignment(printer.Id);
+        Assert.True(outcome.Accepted, outcome.Message);
+        var receipt = workspace.Printing.Journal.Get(outcome.JobId)!.CupsRequestId!;
+        var printed = $"/var/spool/zd621/{receipt["ZD621-".Length..]}.zpl";
+        for (var i = 0; i < 100 && !File.Exists(printed); i++) Thread.Sleep(100);
+        var zpl = File.ReadAllText(printed);
+        Assert.Contains("^FDZD621 4x2 ALIGNMENT TEST^FS", zpl);
+        Assert.Contains("^FO0,392^GB300,14,14^FS", zpl);
+        Assert.Contains("DEMO - NOT FOR PRODUCT USE", zpl);
     }
 }

@@ -134,6 +134,28 @@ public class DemoTests
         main.Close();
     }
 
+    [AvaloniaFact] // Needs the CUPS host of stubs/cups/setup.sh (.ci/run runs it).
+    public void HistoryRecoveryRecordsADemoPrintAsConfirmedPrinted()
+    {
+        var workspace = Workspace();
+        var printer = new PrinterConfiguration { FriendlyName = "Packhouse Zebra", WindowsPrinterName = "ZD621", Active = true, IsDefault = true };
+        workspace.Printing.SaveProfile(printer);
+        var pack = workspace.Repository.GetProductConfigurations(false).First();
+        var printed = workspace.Printing.PrintLabels(workspace.CreateRequest(pack.Id, pack.DefaultTemplateId!, "L7", DateTime.Today), printer.Id);
+        var main = Show(new MainWindow(workspace));
+        Click(main, "History");
+        Click(main, "Print outcome & recovery");
+        var recovery = Dialog(main);
+        recovery.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Items.Contains("Outcome Still Unknown")).SelectedItem = "Confirmed Printed";
+        recovery.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark == "Required audit note").Text = "Counted on the line";
+        recovery.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        Click(recovery, "Record Outcome");
+        Assert.True(Shows(recovery, "Outcome recorded."));
+        Assert.Equal(MacPrintSafety.Printed, workspace.Printing.Safety.Get(MacPrintSafety.Key(workspace.Repository.GetPrintJob(printed.JobId)!)).Status);
+        recovery.Close();
+        main.Close();
+    }
+
     [AvaloniaFact]
     public void ProductsAndPacksSaveNewEntriesForLabelsRefuseBadOnesAndGuardUnsavedEdits()
     {

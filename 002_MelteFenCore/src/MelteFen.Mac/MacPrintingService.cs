@@ -111,10 +111,12 @@ public sealed class MacPrintingService
         const string agriTemplateAnchor = "^FX TEMPLATE=carton_pallet VERSION=1^FS";
         const string standardTemplateAnchor = "^FX TEMPLATE=standard_peldelin VERSION=1 ";
         const string complianceTemplateAnchor = "^FX TEMPLATE=peldelin_harmonized_2024_us VERSION=1 ";
+        const string alignmentTestAnchor = "^FDZD621 4x2 ALIGNMENT TEST^FS";
         int x;
         if (zpl.Contains(agriTemplateAnchor, StringComparison.Ordinal)) x = 280;
         else if (zpl.Contains(standardTemplateAnchor, StringComparison.Ordinal) ||
-                 zpl.Contains(complianceTemplateAnchor, StringComparison.Ordinal)) x = 0;
+                 zpl.Contains(complianceTemplateAnchor, StringComparison.Ordinal) ||
+                 zpl.Contains(alignmentTestAnchor, StringComparison.Ordinal)) x = 0;
         else throw new InvalidOperationException("This template has no verified development notice placement.");
         var notice = $"^FX{Marker}^FS\n^FO{x},392^GB300,14,14^FS\n^FO{x + 20},393^A0N,12,7^FB280,1,0,L,0^FR^FDMAC DEVELOPMENT - NOT FOR PRODUCT USE^FS\n";
         var index = zpl.LastIndexOf("^XZ", StringComparison.Ordinal);

@@ -41,7 +41,7 @@ public sealed class MacCupsJobReader : IMacQueueJobReader
     public MacQueueJob? Read(int id)
     {
         if (id <= 0) throw new ArgumentOutOfRangeException(nameof(id));
-        if (!OperatingSystem.IsMacOS()) throw new PlatformNotSupportedException("Mac queue status requires macOS.");
+        if (!OperatingSystem.IsMacOS() && !File.Exists(Library)) throw new PlatformNotSupportedException("Mac queue status requires macOS.");
         nint http = nint.Zero, request = nint.Zero, response = nint.Zero;
         try
         {

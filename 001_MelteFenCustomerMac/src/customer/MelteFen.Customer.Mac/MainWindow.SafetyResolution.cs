@@ -15,7 +15,7 @@ async Task OpenSafety(Window? owner=null,long? recordId=null){var dialog=new Win
  var confirm=new CheckBox{Content="I verified the printer and Mac queue manually. This action only records my findings."};
  var reason=new TextBox{Watermark="Required audit note",Height=86,TextWrapping=Avalonia.Media.TextWrapping.Wrap,AcceptsReturn=true};
  var count=new NumericUpDown{Minimum=1,Maximum=MacCupsBackend.MaximumQuantity,Width=150,Height=48};
- var outcome=new ComboBox{Width=360,Height=48};outcome.ItemsSource=new[]{"Outcome Still Unknown","Confirmed Not Printed","Confirmed Partially Printed","Retry Safely"};
+ var outcome=new ComboBox{Width=360,Height=48};outcome.ItemsSource=new[]{"Outcome Still Unknown","Confirmed Not Printed","Confirmed Partially Printed","Confirmed Printed"};
  var details=new TextBlock{TextWrapping=Avalonia.Media.TextWrapping.Wrap};
  var message=new TextBlock{TextWrapping=Avalonia.Media.TextWrapping.Wrap};
  var save=Button("Record Outcome",true);var retry=Button("Authorized Retry…");var queue=Button("Check Selected Queue Job");
