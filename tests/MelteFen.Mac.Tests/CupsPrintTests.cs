@@ -11,12 +11,28 @@ public class CupsPrintTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
+    /// Saves the stand-in's ZD621 queue as the workspace's default printer.
+    internal static PrinterConfiguration Zebra(DevelopmentWorkspace workspace)
+    {
+        var printer = new PrinterConfiguration { FriendlyName = "Packhouse Zebra", WindowsPrinterName = "ZD621", Active = true, IsDefault = true };
+        workspace.Printing.SaveProfile(printer);
+        return printer;
+    }
+
+    /// The file the printer stand-in wrote for the job's queue receipt, once it is there.
+    static string Printed(DevelopmentWorkspace workspace, long jobId)
+    {
+        var receipt = workspace.Printing.Journal.Get(jobId)!.CupsRequestId!;
+        var printed = $"/var/spool/zd621/{receipt["ZD621-".Length..]}.zpl";
+        for (var i = 0; i < 100 && !File.Exists(printed); i++) Thread.Sleep(100);
+        return printed;
+    }
+
     [Fact]
     public void DemoLabelsReachTheZebraQueueByteForByteWithHistoryAndSafetyRecords()
     {
         using var workspace = new DevelopmentWorkspace(Path.Combine(_root, PublicDemoWorkspace.FolderName), publicDemo: true);
-        var printer = new PrinterConfiguration { FriendlyName = "Packhouse Zebra", WindowsPrinterName = "ZD621", Active = true, IsDefault = true };
-        workspace.Printing.SaveProfile(printer);
+        var printer = Zebra(workspace);
         var pack = workspace.Repository.GetProductConfigurations(false).First();
         var request = workspace.CreateRequest(pack.Id, pack.DefaultTemplateId, "2071231339", DateTime.Today);
         request.Quantity = 3;
@@ -25,9 +41,7 @@ public class CupsPrintTests : IDisposable
         Assert.True(outcome.Accepted, outcome.Message);
         var job = workspace.Repository.GetPrintJob(outcome.JobId);
         var receipt = workspace.Printing.Journal.Get(job.Id)!.CupsRequestId!;
-        var printed = $"/var/spool/zd621/{receipt["ZD621-".Length..]}.zpl";
-        for (var i = 0; i < 100 && !File.Exists(printed); i++) Thread.Sleep(100);
-        Assert.Equal(Encoding.ASCII.GetBytes(job.ZplPayload!), File.ReadAllBytes(printed));
+        Assert.Equal(Encoding.ASCII.GetBytes(job.ZplPayload!), File.ReadAllBytes(Printed(workspace, job.Id)));
         Assert.Contains("^PQ3,0,1,N", job.ZplPayload);
         Assert.Contains("DEMO - NOT FOR PRODUCT USE", job.ZplPayload);
 
@@ -45,15 +59,9 @@ public class CupsPrintTests : IDisposable
     public void DemoAlignmentLabelReachesTheZebraQueueMarkedAsDemo()
     {
         using var workspace = new DevelopmentWorkspace(Path.Combine(_root, PublicDemoWorkspace.FolderName), publicDemo: true);
-        var printer = new PrinterConfiguration { FriendlyName = "Packhouse Zebra", WindowsPrinterName = "ZD621", Active = true, IsDefault = true };
-        workspace.Printing.SaveProfile(printer);
-
-        var outcome = workspace.Printing.PrintAlignment(printer.Id);
+        var outcome = workspace.Printing.PrintAlignment(Zebra(workspace).Id);
         Assert.True(outcome.Accepted, outcome.Message);
-        var receipt = workspace.Printing.Journal.Get(outcome.JobId)!.CupsRequestId!;
-        var printed = $"/var/spool/zd621/{receipt["ZD621-".Length..]}.zpl";
-        for (var i = 0; i < 100 && !File.Exists(printed); i++) Thread.Sleep(100);
-        var zpl = File.ReadAllText(printed);
+        var zpl = File.ReadAllText(Printed(workspace, outcome.JobId));
         Assert.Contains("^FDZD621 4x2 ALIGNMENT TEST^FS", zpl);
         Assert.Contains("^FO0,392^GB300,14,14^FS", zpl);
         Assert.Contains("DEMO - NOT FOR PRODUCT USE", zpl);

@@ -138,8 +138,7 @@ public class DemoTests
     public void HistoryRecoveryRecordsADemoPrintAsConfirmedPrinted()
     {
         var workspace = Workspace();
-        var printer = new PrinterConfiguration { FriendlyName = "Packhouse Zebra", WindowsPrinterName = "ZD621", Active = true, IsDefault = true };
-        workspace.Printing.SaveProfile(printer);
+        var printer = CupsPrintTests.Zebra(workspace);
         var pack = workspace.Repository.GetProductConfigurations(false).First();
         var printed = workspace.Printing.PrintLabels(workspace.CreateRequest(pack.Id, pack.DefaultTemplateId!, "L7", DateTime.Today), printer.Id);
         var main = Show(new MainWindow(workspace));
