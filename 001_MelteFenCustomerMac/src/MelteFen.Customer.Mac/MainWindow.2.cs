@@ -115,6 +115,13 @@ public sealed partial class MainWindow : Window
         if (record is not null) SelectQueueJob(record.OriginalJobId);
     }
 
+    private bool ApplyQueueTrack(MacTrackedPrint track, TextBlock remaining, TextBlock summary, TextBlock detail) {
+        remaining.IsVisible = true;
+        summary.Text = $"{HistoryJobLabel(track.JobId)} · {track.Quantity:N0} tags requested\n{track.Printer} · {track.Receipt ?? "No queue receipt"}\n{track.Queue.State}";
+        detail.Text = track.Queue.Detail + "\nPhysical outcome: " + track.Outcome;
+        return track.Queue.CanCancel;
+    }
+
     private Control PrintQueueCard(long? fixedId = null, Window owner = null, bool allowRecovery = true) {
         owner ??= this;
         var panel = new StackPanel { Spacing = 9 };
@@ -151,7 +158,7 @@ public sealed partial class MainWindow : Window
             }
             apply?.Invoke();
         });
-        async Task RefreshTrackedPrintAsync(){if(reading||closed||_printerBusy||_outputBusy||_backupBusy)return;long id=fixedId??_latestQueueJob;if(id==0)return;reading=true;_queueReads++;refresh.IsEnabled=false;try{var p=await Task.Run(()=>_workspace.Printing.TrackJob(id));if(closed||id!=(fixedId??_latestQueueJob))return;remainingText.IsVisible=true;summary.Text=$"{HistoryJobLabel(id)} · {p.Quantity:N0} tags requested\n{p.Printer} · {p.Receipt??"No queue receipt"}\n{p.Queue.State}";detail.Text=p.Queue.Detail+"\nPhysical outcome: "+p.Outcome;polling=p.Queue.CanCancel;lastError=null;}catch(Exception ex){if(!closed){summary.Text=HistoryJobLabel(id)+" · Queue status unavailable";detail.Text=ex.Message;remainingText.IsVisible=true;if(lastError!=ex.Message){_workspace.Diagnostics.Error("Printing","Track queue job",ex,id);lastError=ex.Message;}}}finally{_queueReads--;reading=false;if(!closed)refresh.IsEnabled=true;}}
+        async Task RefreshTrackedPrintAsync(){if(reading||closed||_printerBusy||_outputBusy||_backupBusy)return;long id=fixedId??_latestQueueJob;if(id==0)return;reading=true;_queueReads++;refresh.IsEnabled=false;try{var p=await Task.Run(()=>_workspace.Printing.TrackJob(id));if(closed||id!=(fixedId??_latestQueueJob))return;polling=ApplyQueueTrack(p,remainingText,summary,detail);lastError=null;}catch(Exception ex){if(!closed){summary.Text=HistoryJobLabel(id)+" · Queue status unavailable";detail.Text=ex.Message;remainingText.IsVisible=true;if(lastError!=ex.Message){_workspace.Diagnostics.Error("Printing","Track queue job",ex,id);lastError=ex.Message;}}}finally{_queueReads--;reading=false;if(!closed)refresh.IsEnabled=true;}}
         schedule = _ => { if (!reading) readAsync = RefreshTrackedPrintAsync(); };
         apply = () => schedule(false);
 

@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
                 var id = jobId.Value;
                 var track = await Task.Run(() => main._workspace.Printing.TrackJob(id));
                 if (closed || generation != main._queueRequestGeneration) return;
-                ApplyQueueTrack(track);
+                polling = main.ApplyQueueTrack(track, remaining, summary, detail);
                 lastError = null;
             }
             catch (Exception ex)
@@ -165,14 +165,6 @@ public sealed partial class MainWindow : Window
                     refresh.IsEnabled = !main._printerBusy;
                 }
             }
-        }
-
-        void ApplyQueueTrack(MacTrackedPrint track)
-        {
-            remaining.IsVisible = true;
-            summary.Text = $"{main.HistoryJobLabel(track.JobId)} · {track.Quantity:N0} tags requested\n{track.Printer} · {track.Receipt ?? "No queue receipt"}\n{track.Queue.State}";
-            detail.Text = track.Queue.Detail + "\nPhysical outcome: " + track.Outcome;
-            polling = track.Queue.CanCancel;
         }
 
         public async void RefreshClicked(object? _, RoutedEventArgs __)
