@@ -27,12 +27,17 @@ public static class LicenseSignatures
         if (value.Format != 1 || value.Issuer != configuration.Issuer || value.KeyId == null ||
             !configuration.PublicKeys.TryGetValue(value.KeyId, out var pem))
             throw new InvalidDataException("This license response is not for this customer app.");
-        byte[] signedBytes = [.. Encoding.UTF8.GetBytes(EntitlementLabel), .. payload];
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportFromPem(pem);
-        if (ecdsa.KeySize != 256 || !ecdsa.VerifyData(signedBytes,
-                Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+        if (!IsSignedBy(pem, [.. Encoding.UTF8.GetBytes(EntitlementLabel), .. payload], signed.Signature))
             throw new InvalidDataException("The license response signature is invalid.");
         return value;
+    }
+
+    /// <summary>True when the base64 signature is the P-256 key's ECDSA SHA-256 (IEEE P1363) signature of the bytes.</summary>
+    public static bool IsSignedBy(string pem, byte[] signedBytes, string signature)
+    {
+        using var ecdsa = ECDsa.Create();
+        ecdsa.ImportFromPem(pem);
+        return ecdsa.KeySize == 256 && ecdsa.VerifyData(signedBytes,
+            Convert.FromBase64String(signature), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
     }
 }

@@ -91,10 +91,7 @@ public static class OfflineLicenses
         if (value.Format != 1 || value.Purpose != Purpose || value.Issuer != config.Issuer || value.CustomerId != config.CustomerId ||
             value.KeyId == null || !config.PublicKeys.TryGetValue(value.KeyId, out var pem))
             throw new InvalidDataException("This license is not for this customer app.");
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportFromPem(pem);
-        if (ecdsa.KeySize != 256 || !ecdsa.VerifyData(SignedBytes(payload), Convert.FromBase64String(signed.Signature),
-                HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+        if (!LicenseSignatures.IsSignedBy(pem, SignedBytes(payload), signed.Signature))
             throw new InvalidDataException("The offline license signature is invalid.");
         ValidatePolicy(value);
         return value;
