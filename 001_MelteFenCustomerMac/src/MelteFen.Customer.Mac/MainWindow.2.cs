@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
         bool reading = false, closed = false, polling = true;
         Action apply = null;
         string? lastError = null;
-        Action onSelection = RefreshUi;
+        Action onSelection = () => { lastError = null; polling = true; RefreshUi(); };
         Action<bool> schedule = null;
         Task readAsync = null;
 
