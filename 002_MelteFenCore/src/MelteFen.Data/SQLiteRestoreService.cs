@@ -78,7 +78,8 @@ public sealed class SQLiteRestoreService : IDatabaseRestoreService
             {
                 DataSource = fullPath,
                 Mode = SqliteOpenMode.ReadOnly,
-                ForeignKeys = true
+                ForeignKeys = true,
+                Pooling = false
             };
             using var connection = new SqliteConnection(builder.ConnectionString);
             connection.Open();
