@@ -6,7 +6,7 @@ public sealed class Gs1DigitalLinkService {
     public string Generate(string gtin14, string lot, DateTime packDate) {
         var gtin = (gtin14 ?? string.Empty).Trim();
         if (gtin.Length != 14 || !gtin.All(char.IsDigit)) throw new InvalidOperationException("GS1 Digital Link requires a GTIN containing exactly 14 digits.");
-        var lotValue = lot ?? string.Empty;
+        var lotValue = (lot ?? string.Empty).Trim();
         if (lotValue.Length == 0 || lotValue.Length > 20) throw new InvalidOperationException("GS1 Digital Link batch / lot must contain 1 through 20 characters.");
         if (lotValue.Any(static c => c < ' ' || c > '~' || c == '^' || c == '~' || c == '\\')) throw new InvalidOperationException("GS1 Digital Link batch / lot contains a character that is not supported by the label output path.");
         if (packDate == DateTime.MinValue) throw new InvalidOperationException("GS1 Digital Link requires a Pack Date.");
