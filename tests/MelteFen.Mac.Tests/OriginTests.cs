@@ -32,5 +32,8 @@ public class OriginTests
         Assert.Empty(OriginErrors(job));
         var origin = OriginCatalog.ResolvePrintOrigin(job);
         Assert.Equal(("CA", "ON", "CANADA"), (origin.CountryCode, origin.SubdivisionCode, OriginCatalog.DisplayCountry(origin.CountryCode)));
+
+        // The Harmonized label's origin line has no empty state slot when a U.S. pack has no state.
+        Assert.Equal("GROWN IN USA", StructuredOriginFormatter.FormatSingleOrigin(new ProductConfiguration { CountryOfOrigin = "USA" }.DefaultOrigin));
     }
 }
