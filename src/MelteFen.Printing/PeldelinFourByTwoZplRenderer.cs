@@ -218,11 +218,11 @@ public static class PeldelinHarmonized2024UsLayout
         var showUpc = mode is HarmonizedIdentifierDisplayMode.UpcOnly or HarmonizedIdentifierDisplayMode.UpcAndPlu;
         var showPlu = mode is HarmonizedIdentifierDisplayMode.PluOnly or HarmonizedIdentifierDisplayMode.UpcAndPlu;
         var combined = showUpc && showPlu;
-        var originWidth = showUpc ? 290 : showPlu ? 390 : 590;
-        var originRect = hasGrade
-            ? new Rectangle(20, 322, originWidth, 68)
-            : new Rectangle(20, 296, originWidth, 94);
-        var responsibleRect = showUpc
+        var responsibleWidth = showUpc ? 290 : showPlu ? 390 : 590;
+        var responsibleRect = hasGrade
+            ? new Rectangle(20, 322, responsibleWidth, 68)
+            : new Rectangle(20, 296, responsibleWidth, 94);
+        var identifierRect = showUpc
             ? new Rectangle(315, 248, 339, 143)
             : new Rectangle(425, 296, 215, 94);
         var pluRect = combined
@@ -239,9 +239,9 @@ public static class PeldelinHarmonized2024UsLayout
             Pack = new Rectangle(20, 195, 772, 40),
             Divider = new Rectangle(20, 240, 772, 4),
             Origin = new Rectangle(20, 248, combined ? 290 : 590, 42),
-            ResponsibleParty = originRect,
-            Grade = hasGrade ? new Rectangle(20, 296, originWidth, 22) : Rectangle.Empty,
-            IdentifierRegion = responsibleRect,
+            ResponsibleParty = responsibleRect,
+            Grade = hasGrade ? new Rectangle(20, 296, responsibleWidth, 22) : Rectangle.Empty,
+            IdentifierRegion = identifierRect,
             UpcAllocation = new Rectangle(315,309,339,82),
             Plu = pluRect,
             DateCaption = new Rectangle(612, 248, 180, 22),
