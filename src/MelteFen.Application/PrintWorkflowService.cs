@@ -509,7 +509,7 @@ public sealed class PrintWorkflowService
 
     /// <summary>
     /// PELDELIN_Harmonized_2024_US preview path. Validate -> Harmonized readiness ->
-    /// render through the family adapter -> PELDELIN_Harmonized_2024_US_Renderer.
+    /// render through the family adapter -> PeldelinHarmonized2024UsRenderer.
     /// Standard tag composition is never reused. Shipper is never implied.
     /// </summary>
     public HarmonizedRenderResult PreviewHarmonized(PrintRequest request)
@@ -624,9 +624,8 @@ public sealed class PrintWorkflowService
         PrintSubmissionResult submission;
         try
         {
-            var raw = zpl;
             var description = "PELDELIN " + label.ProductName + " Lot " + label.LotNumber;
-            submission = _printService.PrintRaw(request.Printer.WindowsPrinterName, description, raw);
+            submission = _printService.PrintRaw(request.Printer.WindowsPrinterName, description, zpl);
         }
         catch (Exception exception)
         {
@@ -741,7 +740,7 @@ public sealed class PrintWorkflowService
 
     private HarmonizedReadinessResult EvaluateHarmonizedJob(LabelModel label)
     {
-        var harmonic = _harmonizedAdapter.Adapt(label);
+        var harmonizedModel = _harmonizedAdapter.Adapt(label);
         var requestedProfile = _profiles.ResolveBuyerProfileForCustomer(label.Customer);
         return _harmonizedReadiness.EvaluateJob(new HarmonizedProductionReadinessRequest
         {
@@ -750,8 +749,8 @@ public sealed class PrintWorkflowService
             BuyerEvidenceStatus = _harmonizedReadiness.GetBuyerEvidenceStatus(requestedProfile),
             BuyerProfileProductionEnabled = requestedProfile is not null && requestedProfile.IsProductionPrintable,
             UseCanonicalTemplateProfile = requestedProfile is null,
-            Model = harmonic,
-            OriginScenario = HarmonizedProductionReadinessService.InferOriginScenario(harmonic)
+            Model = harmonizedModel,
+            OriginScenario = HarmonizedProductionReadinessService.InferOriginScenario(harmonizedModel)
         });
     }
 

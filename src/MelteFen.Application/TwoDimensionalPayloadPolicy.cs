@@ -25,7 +25,7 @@ public static class DemoDataPolicy
             KnownDemoProductName,
             StringComparison.OrdinalIgnoreCase);
 
-        bool knownAdornmentData =
+        bool knownDemoMarkerData =
             string.Equals(
                 configuration.AdditionalCustomerData,
                 KnownDemoMarker,
@@ -35,7 +35,7 @@ public static class DemoDataPolicy
                 "DEMO",
                 StringComparison.OrdinalIgnoreCase);
 
-        return knownProduct || knownAdornmentData;
+        return knownProduct || knownDemoMarkerData;
     }
 
     public static bool AllowsDevelopmentPlu(MelteFen.Domain.ProductConfiguration configuration)
