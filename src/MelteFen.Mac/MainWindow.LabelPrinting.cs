@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
             try {
                 if (!TryLabelQuantity(out int quantity))
                     throw new InvalidOperationException("Enter a whole number from 1 to 10,000 labels.");
-                if (_labelPack.SelectedItem is not ProductConfiguration product
+                if (_labelPack.SelectedItem is not ProductConfiguration pack
                     || _template.SelectedItem is not LabelTemplate template
                     || !_date.SelectedDate.HasValue)
                     throw new InvalidOperationException("Select a pack, template and date.");
@@ -59,8 +59,8 @@ public sealed partial class MainWindow : Window
     private async Task<bool> ConfirmLabelQuantity(PrintRequest request, string? printer) {
         var level = PrintSafetyPolicy.GetConfirmationLevel(
             request.Quantity,
-            101,
-            501);
+            PrintSafetyPolicy.DefaultStandardThreshold,
+            PrintSafetyPolicy.DefaultCriticalThreshold);
         if (level == PrintConfirmationLevel.None)
             return true;
         _quantityConfirmationOpen = true;

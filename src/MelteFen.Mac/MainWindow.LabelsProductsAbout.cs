@@ -35,17 +35,17 @@ public sealed partial class MainWindow : Window
         setup.Children.Add(guide);
         columns.Children.Add(Card(setup));
 
-        var inspection = new StackPanel { Spacing = 12 };
-        inspection.Children.Add(Text("Optional job details", 18, "#173D2C", FontWeight.SemiBold));
-        inspection.Children.Add(Field("FACILITY / LOCATION", _facility));
-        inspection.Children.Add(Field("CUSTOMER / DESTINATION", _customer));
-        inspection.Children.Add(Field("CUSTOMER REFERENCE", _reference));
-        inspection.Children.Add(_optionalFieldHelp);
-        inspection.Children.Add(new Border { Height = 1, Background = Brush("#E3EAE4"), Margin = new(0, 2) });
-        inspection.Children.Add(_labelUpc);
-        inspection.Children.Add(new Border { Height = 1, Background = Brush("#E3EAE4"), Margin = new(0, 2) });
-        inspection.Children.Add(_labelQr);
-        var inspectionCard = Card(inspection); Grid.SetColumn(inspectionCard, 2); columns.Children.Add(inspectionCard);
+        var jobDetails = new StackPanel { Spacing = 12 };
+        jobDetails.Children.Add(Text("Optional job details", 18, "#173D2C", FontWeight.SemiBold));
+        jobDetails.Children.Add(Field("FACILITY / LOCATION", _facility));
+        jobDetails.Children.Add(Field("CUSTOMER / DESTINATION", _customer));
+        jobDetails.Children.Add(Field("CUSTOMER REFERENCE", _reference));
+        jobDetails.Children.Add(_optionalFieldHelp);
+        jobDetails.Children.Add(new Border { Height = 1, Background = Brush("#E3EAE4"), Margin = new(0, 2) });
+        jobDetails.Children.Add(_labelUpc);
+        jobDetails.Children.Add(new Border { Height = 1, Background = Brush("#E3EAE4"), Margin = new(0, 2) });
+        jobDetails.Children.Add(_labelQr);
+        var jobDetailsCard = Card(jobDetails); Grid.SetColumn(jobDetailsCard, 2); columns.Children.Add(jobDetailsCard);
 
         var outputStack = new StackPanel { Spacing = 12 };
         outputStack.Children.Add(Text("Preview & print", 18, "#173D2C", FontWeight.SemiBold));
@@ -110,9 +110,9 @@ public sealed partial class MainWindow : Window
         packs.Children.Add(country);
         packs.Children.Add(Field("PREFERRED LABEL TEMPLATE", _preferredTemplate));
         packs.Children.Add(Field("BASIC CASE IDENTIFIER",_identifier));
-        var lists=new Grid{ColumnDefinitions=new("*,14,*")};
+        var pluUpcRow=new Grid{ColumnDefinitions=new("*,14,*")};
         var upcField=Field("UPC-A",_upc); Grid.SetColumn(upcField,2);
-        lists.Children.Add(Field("PLU",_plu));lists.Children.Add(upcField);packs.Children.Add(lists);
+        pluUpcRow.Children.Add(Field("PLU",_plu));pluUpcRow.Children.Add(upcField);packs.Children.Add(pluUpcRow);
         packs.Children.Add(Field("ORGANIC DESIGNATION",_organic));
         packs.Children.Add(PackDefaultsEditor());
         packs.Children.Add(_packActive);

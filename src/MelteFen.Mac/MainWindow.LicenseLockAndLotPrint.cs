@@ -64,8 +64,7 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(_lockNotice);
             panel.Children.Add(PrintQueueCard());
             panel.Children.Add(quit);
-            var normalBackdrop = new Border { Background = Brush("#F3F6F3"), Child = new ScrollViewer { Content = panel }, IsVisible = false };
-            return normalBackdrop;
+            return new Border { Background = Brush("#F3F6F3"), Child = new ScrollViewer { Content = panel }, IsVisible = false };
         }
 
         private void StartWorkspaceAccessChecks()
@@ -120,8 +119,7 @@ public sealed partial class MainWindow : Window
                 var backup = await Task.Run(() => _workspace.Backups.CreateBackup());
                 var reviewed = await Task.Run(() => _workspace.Backups.Inspect(backup));
                 _lockNotice.Text = "Verified backup created on this Mac. Choose where to save another copy.";
-                var storage = StorageProvider;
-                var selected = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+                var selected = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
                 {
                     Title = "Save customer backup",
                     SuggestedFileName = Path.GetFileName(backup),

@@ -18,8 +18,7 @@ public sealed partial class MainWindow : Window
         check.IsEnabled = false;
         try
         {
-            var status = await Task.Run(() => _workspace.Printing.CheckJob(id));
-            queueStatus.Text = status;
+            queueStatus.Text = await Task.Run(() => _workspace.Printing.CheckJob(id));
         }
         catch (Exception ex) { _workspace.Diagnostics.Error("Application", "MainWindow.History", ex); queueStatus.Text = ex.Message; }
         finally { check.IsEnabled = true; }
@@ -55,7 +54,7 @@ public sealed partial class MainWindow : Window
         _reviewedBackup = await Task.Run(() => _workspace.Backups.Inspect(path));
     }
 
-    private async void ToggleOwner(Button check)
+    private async void CheckOwnerKeychain(Button check)
     {
         if (_ownerBusy) return;
         _ownerBusy = true;
@@ -172,7 +171,7 @@ public sealed partial class MainWindow : Window
             await RefreshAsync();
         }
 
-        public async void ResumeClicked(object? _, RoutedEventArgs __)
+        public async void RecoveryClicked(object? _, RoutedEventArgs __)
         {
             if (reading || main._printerBusy || main._outputBusy) return;
             await main.OpenSafety(owner, fixedId ?? (main._latestQueueJob <= 0 ? null : (long?)main._latestQueueJob));

@@ -73,13 +73,13 @@ public sealed partial class MainWindow : Window
     private void UpdateOptionalFieldHelp()
     {
         var pack = _labelPack.SelectedItem as ProductConfiguration;
-        var template = (_template.SelectedItem as LabelTemplate)?.TemplateId == "carton_pallet";
+        var isCartonPallet = (_template.SelectedItem as LabelTemplate)?.TemplateId == "carton_pallet";
         _facility.Watermark = string.IsNullOrWhiteSpace(pack?.LocationText) ? "No saved default" : pack!.LocationText;
         _customer.Watermark = string.IsNullOrWhiteSpace(pack?.Customer) ? "No saved default" : pack!.Customer;
         _reference.Watermark = string.IsNullOrWhiteSpace(pack?.AdditionalCustomerData) ? "No saved default" : pack!.AdditionalCustomerData;
-        _customer.IsEnabled = template;
-        _reference.IsEnabled = template;
-        _optionalFieldHelp.Text = template
+        _customer.IsEnabled = isCartonPallet;
+        _reference.IsEnabled = isCartonPallet;
+        _optionalFieldHelp.Text = isCartonPallet
             ? "Blank fields use the saved pack values shown above. Edit defaults in Products & packs → Label defaults & QR."
             : "Blank facility uses the saved pack value. Customer and reference apply only to Carton / Pallet and are ignored on this template.";
     }
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
     private bool TryLabelQuantity(out int quantity) =>
         int.TryParse(_labelQuantity.Text?.Trim(), System.Globalization.NumberStyles.None,
                      System.Globalization.CultureInfo.InvariantCulture, out quantity)
-        && quantity >= 1 && quantity <= 10000;
+        && quantity >= 1 && quantity <= MacCupsBackend.MaximumQuantity;
 
     private async Task RunPhysicalPrint(Func<MacPrintOutcome> submit, int quantity = 1)
     {

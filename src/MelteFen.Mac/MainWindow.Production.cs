@@ -167,8 +167,7 @@ public sealed partial class MainWindow
                 {
                     using var imageStream = new MemoryStream(_workspace.PdfRenderer.ExtractImmutableRaster(
                         MacHistoryEvidence.GetStoredProof(job)));
-                    var image = new Bitmap(imageStream);
-                    proofImage = image;
+                    proofImage = new Bitmap(imageStream);
                     page.Children.Add(Card(new Image { Source = proofImage, Stretch = Stretch.Uniform, MaxHeight = 340 }));
                 }
                 catch (Exception ex)
@@ -333,7 +332,7 @@ public sealed partial class MainWindow
 
     private PrintRequest CreateLabelRequest()
     {
-        if (_labelPack.SelectedItem is not ProductConfiguration product
+        if (_labelPack.SelectedItem is not ProductConfiguration pack
             || _template.SelectedItem is not LabelTemplate template
             || _date.SelectedDate is null)
         {
@@ -341,7 +340,7 @@ public sealed partial class MainWindow
         }
 
         var request = _workspace.CreateRequest(
-            product.Id,
+            pack.Id,
             template.TemplateId,
             _lot.Text,
             _date.SelectedDate.Value,
@@ -379,9 +378,9 @@ public sealed partial class MainWindow
     private void ResetOverridesForChangedPack()
     {
         var packId = (_labelPack.SelectedItem as ProductConfiguration)?.Id ?? 0;
-        if (packId != _qrPackId)
+        if (packId != _overridesPackId)
         {
-            _qrPackId = packId;
+            _overridesPackId = packId;
             _labelQr.Reset();
             _labelUpc.Reset();
         }

@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
         _ownerLocked.Children.Add(Text("This is the Windows application's existing Owner password. Operators cannot create, change or reset it here. Setup stores this Mac's security record in your login Keychain; database backups do not include it.",13,"#53665C"));
         var check=Button("Check Keychain access",false);
         _ownerLocked.Children.Add(check);
-        check.Click+=(_,_)=>ToggleOwner(check);
+        check.Click+=(_,_)=>CheckOwnerKeychain(check);
         _unlockOwner.Click+=async(_,_)=>await UnlockOwner();
         _ownerPassword.KeyDown+=(_,e)=>{if(e.Key==Avalonia.Input.Key.Enter){e.Handled=true;_=UnlockOwner();}};
         _ownerLockedCard=Card(_ownerLocked);

@@ -165,7 +165,7 @@ namespace MelteFen.Mac
         private bool _allowClose, _loading, _loadingCompanies, _loadingCompanyEditor, _loadingHistory, _loadingPrinters, _refreshingLot;
         private bool _outputBusy, _printerBusy, _lotBusy, _ownerBusy, _customerBusy, _quantityConfirmationOpen, _workspaceLocked, _ownerWasUnlocked;
         private int _queueReads, _queueRequestGeneration, _historyPageIndex;
-        private long _latestQueueJob, _lastLotProofId, _editingPrinterId, _qrPackId;
+        private long _latestQueueJob, _lastLotProofId, _editingPrinterId, _overridesPackId;
         private Product? _editingProduct;
         private ProductConfiguration? _editingPack;
         private LicensedCompany? _editingCompany;
