@@ -57,20 +57,20 @@ public sealed class DatabaseInitializer
     internal void UpgradeDisposableCopy()
     {
         int version;
-        using (var poolDisposer = new SqliteConnection(new SqliteConnectionStringBuilder
+        using (var versionConnection = new SqliteConnection(new SqliteConnectionStringBuilder
         { DataSource = _databasePath, Pooling = false, Mode = SqliteOpenMode.ReadOnly }.ConnectionString))
         {
-            poolDisposer.Open();
-            using var command = poolDisposer.CreateCommand();
+            versionConnection.Open();
+            using var command = versionConnection.CreateCommand();
             command.CommandText = "PRAGMA user_version";
             version = Convert.ToInt32(command.ExecuteScalar());
         }
         if (version < CurrentSchemaVersion) InitializeUnprotected(false);
         SqliteConnection.ClearAllPools();
-        using var diagnostic = new SqliteConnection(new SqliteConnectionStringBuilder
+        using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
         { DataSource = _databasePath, Pooling = false, Mode = SqliteOpenMode.ReadWrite }.ConnectionString);
-        diagnostic.Open();
-        using var checkpoint = diagnostic.CreateCommand();
+        connection.Open();
+        using var checkpoint = connection.CreateCommand();
         checkpoint.CommandText = "PRAGMA wal_checkpoint(TRUNCATE)";
         checkpoint.ExecuteNonQuery();
         checkpoint.CommandText = "PRAGMA journal_mode=DELETE";

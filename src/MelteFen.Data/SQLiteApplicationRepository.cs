@@ -196,16 +196,16 @@ WHERE pc.Id<>@Id AND pc.Gtin=@Gtin LIMIT 1;", connection))
                     duplicate.Parameters.AddWithValue("@Gtin", configuration.Gtin);
                     using (var reader = duplicate.ExecuteReader()) if (reader.Read()) throw new InvalidOperationException("This Case GTIN-14 is already assigned to:\r\n"+Text(reader,1)+" — "+Text(reader,2)+(string.IsNullOrWhiteSpace(Text(reader,3))?string.Empty:"\r\nCompany: "+Text(reader,3))+"\r\n\r\nChoose a different GTIN or edit the existing Pack.");
                 }
-                ProductConfiguration active = null;
+                ProductConfiguration existing = null;
                 using (var duplicate = new SqliteCommand(@"SELECT pc.Id,pc.Active FROM ProductConfigurations pc
 WHERE pc.Id<>@Id AND pc.ProductId=@ProductId AND lower(trim(pc.PackSize))=lower(trim(@PackSize)) LIMIT 1;", connection))
                 {
                     duplicate.Parameters.AddWithValue("@Id", configuration.Id);
                     duplicate.Parameters.AddWithValue("@ProductId", configuration.ProductId);
                     duplicate.Parameters.AddWithValue("@PackSize", Required(configuration.PackSize, "Pack / size"));
-                    using (var reader = duplicate.ExecuteReader()) if (reader.Read()) active = new ProductConfiguration { Id=reader.GetInt64(0), Active = reader.GetInt32(1) == 1 };
+                    using (var reader = duplicate.ExecuteReader()) if (reader.Read()) existing = new ProductConfiguration { Id=reader.GetInt64(0), Active = reader.GetInt32(1) == 1 };
                 }
-                if (active != null && !active.Active) throw new InvalidOperationException("This product already has an inactive pack with the same pack / size. Show inactive packs and reactivate it instead of creating a duplicate.");
+                if (existing != null && !existing.Active) throw new InvalidOperationException("This product already has an inactive pack with the same pack / size. Show inactive packs and reactivate it instead of creating a duplicate.");
                 using (var command = connection.CreateCommand())
                 {
                     if (configuration.Id == 0) command.CommandText = @"INSERT INTO ProductConfigurations(ProductId,PackSize,Gtin,CountryOfOrigin,GrowerPacker,VoicePickCode,OrganicDesignation,CompanyName,LocationText,Customer,FirstSourceText,Upc,Plu,PackWeek,TwoDimensionalCodeType,TwoDimensionalCodeData,AdditionalCustomerData,DefaultTemplateId,Active,CreatedUtc,UpdatedUtc,DefaultOriginSubdivisionCode,Grade,BasicCaseIdentifierMode)
@@ -1199,7 +1199,7 @@ VALUES(@Id,@Name,1,0,@Now,@Now,NULL);", connection, transaction))
 
         private static PrintJob ReadPrintJob(SqliteDataReader reader)
         {
-            var job = new PrintJob
+            return new PrintJob
             {
                 Id=reader.GetInt64(0), TimestampUtc=DateTime.Parse(Text(reader,1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
                 WindowsUser=Text(reader,2), ProductConfigurationId=reader.IsDBNull(3)?0:reader.GetInt64(3), ProductName=Text(reader,4),
@@ -1221,7 +1221,6 @@ VALUES(@Id,@Name,1,0,@Now,@Now,NULL);", connection, transaction))
                 StoredPdfPayload=reader.IsDBNull(45)?null:(byte[])reader.GetValue(45),
                 StoredPdfSha256=reader.IsDBNull(46)?null:reader.GetString(46)
             };
-            return job;
         }
 
         private static ValidationPrintEvent ReadValidationPrintEvent(SqliteDataReader reader)

@@ -35,7 +35,7 @@ public sealed class SQLiteBackupService : IContextualDatabaseBackupService, IDat
 
     public string CreateBackup(string context)
     {
-        using var database = this._coordinator.Acquire("database backup", TimeSpan.FromSeconds(5));
+        using var operation = this._coordinator.Acquire("database backup", TimeSpan.FromSeconds(5));
         return this.CreateBackupWithoutCoordination(context);
     }
 

@@ -96,7 +96,7 @@ public sealed class SQLiteRestoreService : IDatabaseRestoreService
             {
                 version = Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture);
             }
-            if (version is < 1 or > 18)
+            if (version is < 1 or > DatabaseInitializer.CurrentSchemaVersion)
             {
                 return Invalid(fullPath, $"Backup schema version {version} is not supported by this application.");
             }
