@@ -12,14 +12,13 @@ public static class HarmonizedGs1DataBuilder
         if (string.IsNullOrWhiteSpace(date.ValueYyMmDd) || date.ValueYyMmDd.Length != 6 || !date.ValueYyMmDd.All(char.IsDigit)) throw new ArgumentException("Date must use six numeric YYMMDD characters.", nameof(date));
         if (string.IsNullOrWhiteSpace(lot) || lot.Length > 20) throw new ArgumentException("AI 10 lot is required and cannot exceed 20 characters.", nameof(lot));
         var aiText = ((int)date.ApplicationIdentifier).ToString(System.Globalization.CultureInfo.InvariantCulture);
-        var normalizedLot = lot;
-        var encoded = "01" + caseGtin14 + aiText + date.ValueYyMmDd + "10" + normalizedLot;
+        var encoded = "01" + caseGtin14 + aiText + date.ValueYyMmDd + "10" + lot;
         return new HarmonizedGs1Data
         {
-            ZebraModeDFieldData = "(01)" + caseGtin14 + "(" + aiText + ")" + date.ValueYyMmDd + "(10)" + normalizedLot,
+            ZebraModeDFieldData = "(01)" + caseGtin14 + "(" + aiText + ")" + date.ValueYyMmDd + "(10)" + lot,
             EncodedElementData = encoded,
-            HumanReadableText = "(01)" + caseGtin14 + " (" + aiText + ")" + date.ValueYyMmDd + " (10)" + normalizedLot,
-            EncodedModuleCount = HarmonizedGs1WidthEstimator.EstimateEncodedModuleCount(normalizedLot)
+            HumanReadableText = "(01)" + caseGtin14 + " (" + aiText + ")" + date.ValueYyMmDd + " (10)" + lot,
+            EncodedModuleCount = HarmonizedGs1WidthEstimator.EstimateEncodedModuleCount(lot)
         };
     }
 }

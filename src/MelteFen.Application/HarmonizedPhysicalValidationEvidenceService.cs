@@ -111,7 +111,7 @@ public sealed class HarmonizedPhysicalValidationEvidenceService
             ValidationSampleId = demo.Id,
             ValidationSampleName = demo.DisplayName,
             ZplSha256 = HarmonizedValidationPrintService.ComputeSha256(rendered.Zpl),
-            Dpi = 203,
+            Dpi = PeldelinHarmonized2024UsLayout.Dpi,
             LabelWidthInches = 4.00m,
             LabelHeightInches = 2.00m,
             LayoutStatus = PhysicalObservationStatus.Passed,

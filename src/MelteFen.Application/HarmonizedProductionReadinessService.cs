@@ -131,8 +131,8 @@ public sealed class HarmonizedProductionReadinessService
         }
         else
         {
-            string primaryDataError;
-            var preflight = _preflight.Validate(request.Model, out primaryDataError);
+            string computedVoicePick;
+            var preflight = _preflight.Validate(request.Model, out computedVoicePick);
             foreach (var issue in preflight.Issues.Where(x =>
                 x.Severity == PreflightSeverity.Error))
             {
