@@ -58,18 +58,18 @@ namespace MelteFen.Domain
         {
             var regions = new List<ZplLayoutRegion>();
             Add(regions, TopRule); Add(regions, Gs1Barcode);
-            Add(regions, HumanReadable == null ? (ZplLayoutRegion?)null : HumanReadable.ToLayoutRegion());
-            Add(regions, Product == null ? (ZplLayoutRegion?)null : Product.ToLayoutRegion());
-            Add(regions, Pack == null ? (ZplLayoutRegion?)null : Pack.ToLayoutRegion());
+            Add(regions, HumanReadable == null ? null : HumanReadable.ToLayoutRegion());
+            Add(regions, Product == null ? null : Product.ToLayoutRegion());
+            Add(regions, Pack == null ? null : Pack.ToLayoutRegion());
             Add(regions, OriginBox);
-            Add(regions, Origin == null ? (ZplLayoutRegion?)null : Origin.ToLayoutRegion());
-            Add(regions, Company == null ? (ZplLayoutRegion?)null : Company.ToLayoutRegion());
-            Add(regions, Location == null ? (ZplLayoutRegion?)null : Location.ToLayoutRegion());
-            Add(regions, Source == null ? (ZplLayoutRegion?)null : Source.ToLayoutRegion());
-            Add(regions, Extra == null ? (ZplLayoutRegion?)null : Extra.ToLayoutRegion());
+            Add(regions, Origin == null ? null : Origin.ToLayoutRegion());
+            Add(regions, Company == null ? null : Company.ToLayoutRegion());
+            Add(regions, Location == null ? null : Location.ToLayoutRegion());
+            Add(regions, Source == null ? null : Source.ToLayoutRegion());
+            Add(regions, Extra == null ? null : Extra.ToLayoutRegion());
             Add(regions, VerticalBarcode); Add(regions, Qr); Add(regions, Upc);
             Add(regions, DateBlock); Add(regions, VoiceBlock);
-            Add(regions, Warning == null ? (ZplLayoutRegion?)null : Warning.ToLayoutRegion());
+            Add(regions, Warning == null ? null : Warning.ToLayoutRegion());
             return regions;
         }
         private static void Add(ICollection<ZplLayoutRegion> regions, ZplLayoutRegion? region)

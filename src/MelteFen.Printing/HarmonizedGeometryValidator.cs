@@ -19,7 +19,7 @@ public sealed class HarmonizedGeometryValidator
         if (layout == null) throw new ArgumentNullException(nameof(layout));
         var result = new HarmonizedGeometryQaResult();
         result.Gs1Envelope = _envelopes.CreateGs1128(layout.Gs1Allocation.X, layout.Gs1Allocation.Y,
-            gs1.EncodedModuleCount, moduleWidthDots:2, barHeightDots:102, humanReadableHeightDots:28, printerDpi:203,
+            gs1.EncodedModuleCount, moduleWidthDots:PeldelinHarmonized2024UsLayout.Gs1ModuleWidthDots, barHeightDots:PeldelinHarmonized2024UsLayout.Gs1BarHeightDots, humanReadableHeightDots:PeldelinHarmonized2024UsLayout.Gs1HriHeightDots, printerDpi:PeldelinHarmonized2024UsLayout.Dpi,
             DecodeValidationStatus.NotTested, PhysicalVerifierStatus.NotTested);
         if (!string.IsNullOrWhiteSpace(model.UpcA))
         {
@@ -29,8 +29,8 @@ public sealed class HarmonizedGeometryValidator
                 Y = layout.UpcAllocation.Y,
                 Width = layout.UpcAllocation.Width,
                 Height = layout.UpcAllocation.Height
-            }, 62, 3, 14);
-            result.UpcEnvelope = _envelopes.CreateUpcA(upcFootprint, 203,
+            }, PeldelinHarmonized2024UsLayout.UpcBarHeightDots, PeldelinHarmonized2024UsLayout.UpcModuleWidthDots, PeldelinHarmonized2024UsLayout.UpcHriHeightDots);
+            result.UpcEnvelope = _envelopes.CreateUpcA(upcFootprint, PeldelinHarmonized2024UsLayout.Dpi,
                 DecodeValidationStatus.NotTested, PhysicalVerifierStatus.NotTested);
         }
         AddTextZones(result, model, layout);

@@ -18,7 +18,7 @@ namespace MelteFen.Printing
         public string TemplateVersion { get { return "1"; } }
         public LabelTemplateLayout Layout { get { return null; } }
         public HarmonizedLayoutDefinition HarmonizedLayout { get { return PeldelinHarmonized2024UsLayout.Create(); } }
-        public LabelTemplate Metadata { get { return new LabelTemplate { TemplateId = TemplateId, Name = "PELDELIN Harmonized 2024 — U.S.", RendererKey = RendererKey, TemplateVersion = TemplateVersion, Description = "Official-artwork-derived PELDELIN Harmonized 2024 U.S. case-label implementation with a documented non-blocking artwork clarification.", IntendedUse = "Supported structured single-origin USA, Mexico, and Canada Harmonized case-label jobs", Dpi = 203, WidthDots = 812, HeightDots = 406, Active = true, RequiresUpc = false, SupportsQr = false, SupportsVoicePick = true, ValidationStatus = "Core barcode/data physical evidence retained; Stage 6D-7 physical output accepted with a narrow Stage 6D-8 GS1 HRI visual refinement pending Mac and one-label physical confirmation; Voice Pick verified; artwork GTIN clarification pending and non-blocking", SoftwareLayoutQaStatus = "1.0.0 Stage 6D-8 GS1 HRI refinement candidate software QA" }; } }
+        public LabelTemplate Metadata { get { return new LabelTemplate { TemplateId = TemplateId, Name = "PELDELIN Harmonized 2024 — U.S.", RendererKey = RendererKey, TemplateVersion = TemplateVersion, Description = "Official-artwork-derived PELDELIN Harmonized 2024 U.S. case-label implementation with a documented non-blocking artwork clarification.", IntendedUse = "Supported structured single-origin USA, Mexico, and Canada Harmonized case-label jobs", Dpi = PeldelinHarmonized2024UsLayout.Dpi, WidthDots = PeldelinHarmonized2024UsLayout.WidthDots, HeightDots = PeldelinHarmonized2024UsLayout.HeightDots, Active = true, RequiresUpc = false, SupportsQr = false, SupportsVoicePick = true, ValidationStatus = "Core barcode/data physical evidence retained; Stage 6D-7 physical output accepted with a narrow Stage 6D-8 GS1 HRI visual refinement pending Mac and one-label physical confirmation; Voice Pick verified; artwork GTIN clarification pending and non-blocking", SoftwareLayoutQaStatus = "1.0.0 Stage 6D-8 GS1 HRI refinement candidate software QA" }; } }
         string ILabelRenderer.Render(LabelModel model, int quantity) { throw new InvalidOperationException("PELDELIN Harmonized 2024 U.S. requires the standards-domain compatibility and production-readiness path."); }
         public HarmonizedRenderResult RenderValidation(HarmonizedLabelModel model, int quantity)
         {
@@ -46,32 +46,32 @@ namespace MelteFen.Printing
             else { zpl.AppendLine("^FX TEMPLATE=" + "peldelin_harmonized_2024_us" + " VERSION=" + "1" + " PRODUCTION^FS"); zpl.AppendLine("^FX VOICE_PICK_METHOD_VERIFIED; ARTWORK_CLARIFICATION_PENDING_NON_BLOCKING^FS"); }
             zpl.AppendLine("^FO" + (layout.Gs1Allocation.X + 20).ToString() + "," + layout.Gs1Allocation.Y.ToString() + "^BY2,3,102^BCN,102,N,N,N,D^FD" + gs1.ZebraModeDFieldData + "^FS");
             AppendGs1HumanReadable(zpl, layout.Gs1HumanReadable, gs1);
-            AppendFitted(zpl, layout.Commodity, 44, 32, Join(model.Commodity, model.Variety, " - "), 75, false);
-            AppendFitted(zpl, layout.Pack, 34, 25, model.PackDescription, 90, false);
+            AppendFitted(zpl, layout.Commodity, PeldelinHarmonizedTypography.CommodityHeight, PeldelinHarmonizedTypography.CommodityWidth, Join(model.Commodity, model.Variety, " - "), 75, false);
+            AppendFitted(zpl, layout.Pack, PeldelinHarmonizedTypography.PackHeight, PeldelinHarmonizedTypography.PackWidth, model.PackDescription, 90, false);
             zpl.AppendLine("^FO" + layout.Divider.X.ToString() + "," + layout.Divider.Y.ToString() + "^GB" + layout.Divider.Width.ToString() + "," + layout.Divider.Height.ToString() + "," + layout.Divider.Height.ToString() + ",B,0^FS");
             zpl.AppendLine("^FO" + layout.Origin.X.ToString() + "," + layout.Origin.Y.ToString() + "^GB" + layout.Origin.Width.ToString() + "," + layout.Origin.Height.ToString() + ",2,B,0^FS");
-            AppendFitted(zpl, PeldelinHarmonized2024UsLayout.OriginTextAllocation(layout), 38, 25, StructuredOriginFormatter.FormatSingleOrigin(model.Origin), 50, false);
+            AppendFitted(zpl, PeldelinHarmonized2024UsLayout.OriginTextAllocation(layout), PeldelinHarmonizedTypography.OriginHeight, PeldelinHarmonizedTypography.OriginWidth, StructuredOriginFormatter.FormatSingleOrigin(model.Origin), 50, false);
             AppendResponsibleParty(zpl, layout.ResponsibleParty, model.ResponsibleParty, model.FacilityLocation);
-            if (!string.IsNullOrWhiteSpace(model.Grade)) AppendFitted(zpl, layout.Grade, 18, 14, "GRADE: " + model.Grade, 40, false);
-            if (!string.IsNullOrWhiteSpace(model.Plu)) AppendFitted(zpl, layout.Plu, 30, 21, "PLU " + model.Plu.Trim(), 20, true);
+            if (!string.IsNullOrWhiteSpace(model.Grade)) AppendFitted(zpl, layout.Grade, PeldelinHarmonizedTypography.GradeHeight, PeldelinHarmonizedTypography.GradeWidth, "GRADE: " + model.Grade, 40, false);
+            if (!string.IsNullOrWhiteSpace(model.Plu)) AppendFitted(zpl, layout.Plu, PeldelinHarmonizedTypography.PluHeight, PeldelinHarmonizedTypography.PluWidth, "PLU " + model.Plu.Trim(), 20, true);
             if (!string.IsNullOrWhiteSpace(model.UpcA)) AppendUpc(zpl, model.UpcA, layout.UpcAllocation);
             string dateLabel = model.Date.ApplicationIdentifier == Gs1DateApplicationIdentifier.PackagingDate13 ? "PACK DATE" : "BEST BEFORE";
-            AppendFitted(zpl, layout.DateCaption, 22, 14, dateLabel, 24, true);
+            AppendFitted(zpl, layout.DateCaption, PeldelinHarmonizedTypography.DateCaptionHeight, PeldelinHarmonizedTypography.DateCaptionWidth, dateLabel, 24, true);
             DateTime parsedDate = ParseDate(model.Date.ValueYyMmDd);
-            AppendFitted(zpl, layout.DateValue, 38, 28, parsedDate.ToString("MMM dd", CultureInfo.InvariantCulture).ToUpperInvariant(), 8, true);
+            AppendFitted(zpl, layout.DateValue, PeldelinHarmonizedTypography.DateValueHeight, PeldelinHarmonizedTypography.DateValueWidth, parsedDate.ToString("MMM dd", CultureInfo.InvariantCulture).ToUpperInvariant(), 8, true);
             zpl.AppendLine("^FO" + layout.VoicePick.X.ToString() + "," + layout.VoicePick.Y.ToString() + "^GB" + layout.VoicePick.Width.ToString() + "," + layout.VoicePick.Height.ToString() + ",3,B,0^FS");
             string padded = (voice ?? string.Empty).PadLeft(4, '0');
-            zpl.AppendLine("^FO" + (layout.VoicePick.X + 8).ToString() + "," + (layout.VoicePick.Y + 31).ToString() + "^A0N," + 38.ToString() + "," + 23.ToString() + "^FD" + padded.Substring(0, 2) + "^FS");
-            zpl.AppendLine("^FO" + (layout.VoicePick.X + 58).ToString() + "," + (layout.VoicePick.Y + 3).ToString() + "^A0N," + 66.ToString() + "," + 37.ToString() + "^FD" + padded.Substring(2, 2) + "^FS");
+            zpl.AppendLine("^FO" + (layout.VoicePick.X + 8).ToString() + "," + (layout.VoicePick.Y + 31).ToString() + "^A0N," + PeldelinHarmonizedTypography.VoiceSmallHeight.ToString() + "," + PeldelinHarmonizedTypography.VoiceSmallWidth.ToString() + "^FD" + padded.Substring(0, 2) + "^FS");
+            zpl.AppendLine("^FO" + (layout.VoicePick.X + 58).ToString() + "," + (layout.VoicePick.Y + 3).ToString() + "^A0N," + PeldelinHarmonizedTypography.VoiceDominantHeight.ToString() + "," + PeldelinHarmonizedTypography.VoiceDominantWidth.ToString() + "^FD" + padded.Substring(2, 2) + "^FS");
             string demoNotice = model.DemoNotice;
             if (validationOnly && string.IsNullOrWhiteSpace(demoNotice)) demoNotice = "DEMO - NOT FOR PRODUCT USE";
-            if (!string.IsNullOrWhiteSpace(demoNotice)) AppendFitted(zpl, layout.DemoNotice, 12, 6, demoNotice, 32, false);
+            if (!string.IsNullOrWhiteSpace(demoNotice)) AppendFitted(zpl, layout.DemoNotice, PeldelinHarmonizedTypography.DemoHeight, PeldelinHarmonizedTypography.DemoWidth, demoNotice, 32, false);
             zpl.AppendLine("^PQ" + quantity.ToString() + ",0,1,N"); zpl.AppendLine("^XZ"); return zpl.ToString();
         }
         private static void AppendUpc(StringBuilder zpl, string upc, System.Drawing.Rectangle allocation)
         {
-            UpcTemplateFootprint footprint = TemplateGeometryMetrics.MeasureUpc(new ZplLayoutRegion { X = allocation.X, Y = allocation.Y, Width = allocation.Width, Height = allocation.Height }, 62, 3, 14);
-            zpl.AppendLine("^FO" + footprint.AnchorBounds.X.ToString() + "," + footprint.AnchorBounds.Y.ToString() + "^BY3,2," + 62.ToString() + "^BUN," + 62.ToString() + ",Y,N,Y^FD" + upc.Trim().Substring(0, 11) + "^FS");
+            UpcTemplateFootprint footprint = TemplateGeometryMetrics.MeasureUpc(new ZplLayoutRegion { X = allocation.X, Y = allocation.Y, Width = allocation.Width, Height = allocation.Height }, PeldelinHarmonized2024UsLayout.UpcBarHeightDots, PeldelinHarmonized2024UsLayout.UpcModuleWidthDots, PeldelinHarmonized2024UsLayout.UpcHriHeightDots);
+            zpl.AppendLine("^FO" + footprint.AnchorBounds.X.ToString() + "," + footprint.AnchorBounds.Y.ToString() + "^BY3,2," + PeldelinHarmonized2024UsLayout.UpcBarHeightDots.ToString() + "^BUN," + PeldelinHarmonized2024UsLayout.UpcBarHeightDots.ToString() + ",Y,N,Y^FD" + upc.Trim().Substring(0, 11) + "^FS");
         }
         private static void AppendFitted(StringBuilder zpl, System.Drawing.Rectangle allocation, int height, int preferredWidth, string value, int maximumLength, bool centered)
         {
@@ -86,19 +86,19 @@ namespace MelteFen.Printing
             if (humanReadable.Overflow) throw new InvalidOperationException("GS1_HRI_ALLOCATION: The complete one-line GS1 human-readable value cannot fit the barcode envelope without truncation.");
             if (humanReadable.Text.Length == 0) return;
             int usableWidth = Gs1HumanReadableUsableWidth(allocation, gs1);
-            zpl.AppendLine("^FO" + allocation.X.ToString() + "," + humanReadable.Bounds.Y.ToString() + "^A0N," + 24.ToString() + "," + humanReadable.FontWidth.ToString() + "^FB" + usableWidth.ToString() + ",1,0,C,0^FD" + humanReadable.Text + "^FS");
+            zpl.AppendLine("^FO" + allocation.X.ToString() + "," + humanReadable.Bounds.Y.ToString() + "^A0N," + PeldelinHarmonizedTypography.Gs1HriHeight.ToString() + "," + humanReadable.FontWidth.ToString() + "^FB" + usableWidth.ToString() + ",1,0,C,0^FD" + humanReadable.Text + "^FS");
         }
         private static FittedTemplateText PlanGs1HumanReadable(System.Drawing.Rectangle allocation, HarmonizedGs1Data gs1)
         {
             string value = TemplateGeometryMetrics.CleanText(gs1 == null ? string.Empty : gs1.HumanReadableText, int.MaxValue);
             if (value.Length == 0) return new FittedTemplateText { Text = string.Empty, OriginalText = string.Empty, FontWidth = 0, Bounds = System.Drawing.Rectangle.Empty };
             int usableWidth = Gs1HumanReadableUsableWidth(allocation, gs1);
-            int fontWidth = 22;
+            int fontWidth = PeldelinHarmonizedTypography.Gs1HriWidth;
             int renderedWidth = TemplateGeometryMetrics.EstimateZebraFontZeroWidth(value, fontWidth);
-            while (fontWidth > 18 && renderedWidth > usableWidth) { fontWidth--; renderedWidth = TemplateGeometryMetrics.EstimateZebraFontZeroWidth(value, fontWidth); }
+            while (fontWidth > PeldelinHarmonizedTypography.Gs1HriMinimumWidth && renderedWidth > usableWidth) { fontWidth--; renderedWidth = TemplateGeometryMetrics.EstimateZebraFontZeroWidth(value, fontWidth); }
             bool overflow = value.Length > 80 || renderedWidth > usableWidth;
             int x = allocation.X + Math.Max(0, (usableWidth - renderedWidth) / 2);
-            return new FittedTemplateText { Text = value, OriginalText = value, FontWidth = fontWidth, Overflow = overflow, Bounds = new System.Drawing.Rectangle(x, allocation.Y, renderedWidth, 24) };
+            return new FittedTemplateText { Text = value, OriginalText = value, FontWidth = fontWidth, Overflow = overflow, Bounds = new System.Drawing.Rectangle(x, allocation.Y, renderedWidth, PeldelinHarmonizedTypography.Gs1HriHeight) };
         }
         private static int Gs1HumanReadableUsableWidth(System.Drawing.Rectangle allocation, HarmonizedGs1Data gs1)
         {
@@ -130,10 +130,10 @@ namespace MelteFen.Printing
         {
             if (clean.Length == 0) return new ResponsiblePartyTextPlan();
             IList<string> lines;
-            if (TryWrapWords(clean, allocation.Width / 20, 1, out lines) && FitsHeight(lines.Count, 34, 0, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, 34, 20, 0);
-            if (TryWrapWords(clean, allocation.Width / 18, 2, out lines) && FitsHeight(lines.Count, 32, 2, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, 32, 18, 2);
-            if (TryWrapWords(clean, allocation.Width / 15, 3, out lines) && FitsHeight(lines.Count, 28, 2, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, 28, 15, 2);
-            if (TryWrapWords(clean, allocation.Width / 15, 3, out lines) && FitsHeight(lines.Count, 21, 2, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, 21, 15, 2);
+            if (TryWrapWords(clean, allocation.Width / PeldelinHarmonizedTypography.ResponsiblePartyWidth, 1, out lines) && FitsHeight(lines.Count, PeldelinHarmonizedTypography.ResponsiblePartyHeight, 0, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, PeldelinHarmonizedTypography.ResponsiblePartyHeight, PeldelinHarmonizedTypography.ResponsiblePartyWidth, 0);
+            if (TryWrapWords(clean, allocation.Width / PeldelinHarmonizedTypography.ResponsiblePartyMediumWidth, 2, out lines) && FitsHeight(lines.Count, PeldelinHarmonizedTypography.ResponsiblePartyMediumHeight, 2, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, PeldelinHarmonizedTypography.ResponsiblePartyMediumHeight, PeldelinHarmonizedTypography.ResponsiblePartyMediumWidth, 2);
+            if (TryWrapWords(clean, allocation.Width / PeldelinHarmonizedTypography.ResponsiblePartyMinimumWidth, 3, out lines) && FitsHeight(lines.Count, PeldelinHarmonizedTypography.ResponsiblePartyLongHeight, 2, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, PeldelinHarmonizedTypography.ResponsiblePartyLongHeight, PeldelinHarmonizedTypography.ResponsiblePartyMinimumWidth, 2);
+            if (TryWrapWords(clean, allocation.Width / PeldelinHarmonizedTypography.ResponsiblePartyMinimumWidth, 3, out lines) && FitsHeight(lines.Count, PeldelinHarmonizedTypography.ResponsiblePartyCompactHeight, 2, allocation.Height)) return ResponsiblePartyTextPlan.Create(lines, PeldelinHarmonizedTypography.ResponsiblePartyCompactHeight, PeldelinHarmonizedTypography.ResponsiblePartyMinimumWidth, 2);
             return new ResponsiblePartyTextPlan { Overflow = true };
         }
         private static bool TryPlanResponsiblePartyBlock(System.Drawing.Rectangle allocation, string responsibleParty, string facilityLocation, int lineHeight, int fontWidth, int lineGap, int maximumLines, out ResponsiblePartyTextPlan plan)

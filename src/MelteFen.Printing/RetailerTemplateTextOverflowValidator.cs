@@ -105,8 +105,8 @@ public sealed class RetailerTemplateTextOverflowValidator
     private static void CheckWrapped(ICollection<string> errors, LabelTemplateTextRegion? region, string? value, string templateName)
     {
         if (region is null) return;
-        WrappedTemplateText layout = WalmartTextLayoutEngine.Fit(region, value);
-        if (layout.Overflow)
+        WrappedTemplateText wrapped = WalmartTextLayoutEngine.Fit(region, value);
+        if (wrapped.Overflow)
         {
             errors.Add(region.Name + " is too long for the selected " + templateName + " template. " +
                        "Shorten this value so the full production text fits; printing will not silently truncate it.");
@@ -116,8 +116,8 @@ public sealed class RetailerTemplateTextOverflowValidator
     private static void CheckResponsive(ICollection<string> errors, LabelTemplateTextRegion? region, string? value, string templateName)
     {
         if (region is null) return;
-        WrappedTemplateText layout = WalmartTextLayoutEngine.FitResponsive(region, value);
-        if (layout.Overflow)
+        WrappedTemplateText wrapped = WalmartTextLayoutEngine.FitResponsive(region, value);
+        if (wrapped.Overflow)
         {
             errors.Add(region.Name + " is too long for the selected " + templateName + " template. " +
                        "Shorten this value so the full production text fits; printing will not silently truncate it.");

@@ -147,8 +147,8 @@ public static class WalmartTextLayoutEngine
             }
         }
 
-        var separateLine = region.Height / 2;
-        if (separateLine < 16) { result.Overflow = true; return result; }
+        var lineHeight = region.Height / 2;
+        if (lineHeight < 16) { result.Overflow = true; return result; }
         for (var width = region.PreferredFontWidth; width >= region.MinimumFontWidth; width--)
         {
             var capacity = Math.Max(1, region.Width / width);
@@ -162,7 +162,7 @@ public static class WalmartTextLayoutEngine
                     Text = chunk,
                     OriginalText = chunk,
                     FontWidth = width,
-                    Bounds = new Rectangle(region.X, region.Y + i * separateLine, width * chunk.Length, separateLine)
+                    Bounds = new Rectangle(region.X, region.Y + i * lineHeight, width * chunk.Length, lineHeight)
                 });
             }
             return result;
@@ -477,8 +477,7 @@ public static class TemplateGeometryMetrics
         var dataWidth = UpcEncodedModules * moduleWidthDots;
         var totalWidth = dataWidth + quiet * 2;
         var guardExtension = UpcGuardExtensionModules * moduleWidthDots;
-        var humanReadableTop = Math.Max(barHeight + guardExtension, barHeight + humanReadableHeightDots);
-        var totalHeight = humanReadableTop;
+        var totalHeight = Math.Max(barHeight + guardExtension, barHeight + humanReadableHeightDots);
         var x = allocation.X + (allocation.Width - totalWidth) / 2;
         var y = allocation.Y + (allocation.Height - totalHeight) / 2;
         var dataBars = new Rectangle(x + quiet, y, dataWidth, barHeight);

@@ -87,13 +87,13 @@ public sealed class TemplateGeometryValidator
         Gs1BarcodeData gs1Data = Gs1DataBuilder.Build(model.Gtin, model.PackDate, model.LotNumber);
         AddText(result, "GS1 human-readable text", layout.HumanReadable, gs1Data.HumanReadableText, null);
 
-        bool respond = string.Equals(layout.TemplateId, "carton_pallet", StringComparison.OrdinalIgnoreCase);
-        if (respond)
+        bool responsive = string.Equals(layout.TemplateId, "carton_pallet", StringComparison.OrdinalIgnoreCase);
+        if (responsive)
             AddResponsiveText(result, "Product", layout.Product, TemplateGeometryMetrics.Join(model.Commodity, model.Variety, "/"));
         else
             AddText(result, "Product", layout.Product, TemplateGeometryMetrics.Join(model.Commodity, model.Variety, "/"), null);
 
-        if (respond)
+        if (responsive)
             AddResponsiveText(result, "Pack", layout.Pack, TemplateGeometryMetrics.Join(model.PackSize, model.OrganicDesignation, " "));
         else
             AddText(result, "Pack", layout.Pack, TemplateGeometryMetrics.Join(model.PackSize, model.OrganicDesignation, " "), null);
@@ -102,28 +102,28 @@ public sealed class TemplateGeometryValidator
         if (!string.IsNullOrWhiteSpace(model.PackWeek)) origin += " WK:" + model.PackWeek;
         if (layout.OriginBox is not null)
             Add(result, "Origin box", "Box", Rect(layout.OriginBox), null);
-        if (respond)
+        if (responsive)
             AddResponsiveText(result, "Origin", layout.Origin, origin);
         else
             AddText(result, "Origin", layout.Origin, origin, layout.OriginBox is null ? null : "Origin box", collision: layout.OriginBox is null);
 
         bool wrapped = string.Equals(layout.TemplateId, "walmart_peldelin", StringComparison.OrdinalIgnoreCase);
-        if (respond)
+        if (responsive)
             AddResponsiveText(result, "Company", layout.Company, string.IsNullOrWhiteSpace(model.CompanyName) ? model.GrowerPacker : model.CompanyName);
         else if (wrapped)
             AddWrappedText(result, "Company", layout.Company, string.IsNullOrWhiteSpace(model.CompanyName) ? model.GrowerPacker : model.CompanyName);
         else
             AddText(result, "Company", layout.Company, string.IsNullOrWhiteSpace(model.CompanyName) ? model.GrowerPacker : model.CompanyName, null);
-        if (respond)
+        if (responsive)
             AddResponsiveText(result, "Location", layout.Location, model.LocationText);
         else
             AddText(result, "Location", layout.Location, model.LocationText, null);
-        string source = respond
+        string source = responsive
             ? string.IsNullOrWhiteSpace(model.Customer) ? string.Empty : "CUSTOMER / DESTINATION > " + model.Customer
             : !string.IsNullOrWhiteSpace(model.FirstSourceText)
                 ? model.FirstSourceText
                 : string.IsNullOrWhiteSpace(model.Customer) ? string.Empty : "FIRST SOURCE > " + model.Customer;
-        if (respond)
+        if (responsive)
             AddResponsiveText(result, "Customer / Destination", layout.Source, source);
         else if (wrapped)
             AddWrappedText(result, "First source", layout.Source, source);
@@ -132,7 +132,7 @@ public sealed class TemplateGeometryValidator
         string extra = string.Equals(layout.TemplateId, "sams_club_peldelin", StringComparison.OrdinalIgnoreCase)
             ? model.Customer
             : model.AdditionalCustomerData;
-        if (respond)
+        if (responsive)
             AddResponsiveText(result, "Additional/customer data", layout.Extra, extra);
         else if (wrapped)
             AddWrappedText(result, "Additional/customer data", layout.Extra, extra);
@@ -251,17 +251,17 @@ public sealed class TemplateGeometryValidator
         TemplateRenderedElement? voice = Find(result, "Voice Pick block");
         TemplateRenderedElement? footer = Find(result, "Software/physical status footer");
 
-        AddClearance(result, "QR to UPC", qr, upc, 16);
-        AddClearance(result, "QR to Pack Date", qr, date, 16);
-        AddClearance(result, "QR to Voice Pick", qr, voice, 16);
-        AddClearance(result, "UPC to footer", upc, footer, 10);
+        AddClearance(result, "QR to UPC", qr, upc, TemplateGeometryMetrics.QrToUpcClearanceDots);
+        AddClearance(result, "QR to Pack Date", qr, date, TemplateGeometryMetrics.QrToDateVoiceClearanceDots);
+        AddClearance(result, "QR to Voice Pick", qr, voice, TemplateGeometryMetrics.QrToDateVoiceClearanceDots);
+        AddClearance(result, "UPC to footer", upc, footer, TemplateGeometryMetrics.UpcToFooterClearanceDots);
 
         if (qr is not null)
             foreach (TemplateRenderedElement text in result.Elements.Where(x => x.CollisionEnvelope && x.Kind == "Text" && x.Name != "Software/physical status footer"))
-                AddClearance(result, "QR to text: " + text.Name, qr, text, 10);
+                AddClearance(result, "QR to text: " + text.Name, qr, text, TemplateGeometryMetrics.QrToTextClearanceDots);
         if (upc is not null)
             foreach (TemplateRenderedElement text in result.Elements.Where(x => x.CollisionEnvelope && x.Kind == "Text" && x.Name != "Software/physical status footer"))
-                AddClearance(result, "UPC to text: " + text.Name, upc, text, 10);
+                AddClearance(result, "UPC to text: " + text.Name, upc, text, TemplateGeometryMetrics.UpcToTextClearanceDots);
     }
 
     private static void AddClearance(TemplateGeometryValidationResult result, string name, TemplateRenderedElement? first, TemplateRenderedElement? second, int required)
@@ -294,8 +294,8 @@ public sealed class TemplateGeometryValidator
     {
         if (region is null)
             return;
-        WrappedTemplateText layout = WalmartTextLayoutEngine.Fit(region, value);
-        foreach (FittedTemplateText line in layout.Lines)
+        WrappedTemplateText wrapped = WalmartTextLayoutEngine.Fit(region, value);
+        foreach (FittedTemplateText line in wrapped.Lines)
             AddFitted(result, name, line, Rect(region), null);
     }
 
@@ -303,8 +303,8 @@ public sealed class TemplateGeometryValidator
     {
         if (region is null)
             return;
-        WrappedTemplateText layout = WalmartTextLayoutEngine.FitResponsive(region, value);
-        foreach (FittedTemplateText line in layout.Lines)
+        WrappedTemplateText wrapped = WalmartTextLayoutEngine.FitResponsive(region, value);
+        foreach (FittedTemplateText line in wrapped.Lines)
             AddFitted(result, name, line, Rect(region), null);
     }
 
