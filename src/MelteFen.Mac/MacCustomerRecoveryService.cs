@@ -185,7 +185,7 @@ public sealed class MacCustomerRecoveryService
     private static void ValidateExistingCopy(string path, string customer)
     {
         try { using var current = MacBackupRestoreService.Open(path, false); if (Convert.ToString(MacBackupRestoreService.Scalar(current, "PRAGMA integrity_check")) != "ok") return;
-            if (Convert.ToInt32(MacBackupRestoreService.Scalar(current, "PRAGMA user_version")) != 18) throw new InvalidDataException("The current database has an unsupported schema. Keep it and contact support before recovery.");
+            if (Convert.ToInt32(MacBackupRestoreService.Scalar(current, "PRAGMA user_version")) != DatabaseInitializer.CurrentSchemaVersion) throw new InvalidDataException("The current database has an unsupported schema. Keep it and contact support before recovery.");
             if (Convert.ToString(MacBackupRestoreService.Scalar(current, "SELECT SettingValue FROM Settings WHERE SettingKey='MacCustomer.Workspace'")) != "1") throw new InvalidDataException("The current folder is not a customer workspace.");
             var currentCustomer = Convert.ToString(MacBackupRestoreService.Scalar(current, "SELECT SettingValue FROM Settings WHERE SettingKey='MacCustomer.Id'"));
             if (!string.IsNullOrEmpty(currentCustomer) && currentCustomer != customer) throw new InvalidDataException("The current data belongs to another customer. Recovery cannot replace it.");

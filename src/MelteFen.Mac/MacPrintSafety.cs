@@ -140,12 +140,12 @@ public sealed class MacPrintSafety
     public static void Merge(string candidate,string current)
     {
         using var c=MacBackupRestoreService.Open(current,true); if(Convert.ToInt64(Value(c,null,"SELECT COUNT(*) FROM sqlite_master WHERE name='MacPrintSafetyJobs'"))==0)return;
-        using var src=MacBackupRestoreService.Open(candidate,false);using var tx=src.BeginTransaction();
+        using var target=MacBackupRestoreService.Open(candidate,false);using var tx=target.BeginTransaction();
         foreach(var table in new[]{"MacPrintSafetyJobs","MacPrintSafetyAudit","MacPrintRetries"})
         {
             using var cmd=Command(c,null,"SELECT * FROM "+table);using var r=cmd.ExecuteReader();
             while(r.Read()){var values=new object[r.FieldCount];r.GetValues(values);var key=r.GetName(0);var colNames=string.Join(",",Enumerable.Range(0,r.FieldCount).Select(r.GetName));
-                using var s=Command(src,tx,"SELECT * FROM "+table+" WHERE "+key+"=@p0",values[0]);object?[]?old=null;using(var or=s.ExecuteReader()){if(or.Read()){old=new object[or.FieldCount];or.GetValues(old);}}
+                using var s=Command(target,tx,"SELECT * FROM "+table+" WHERE "+key+"=@p0",values[0]);object?[]?old=null;using(var or=s.ExecuteReader()){if(or.Read()){old=new object[or.FieldCount];or.GetValues(old);}}
                 if(old!=null){
                     if(table=="MacPrintSafetyJobs")
                     {
@@ -163,9 +163,9 @@ public sealed class MacPrintSafety
                         continue;
                     }
                 }
-                Execute(src,tx,"INSERT OR REPLACE INTO "+table+" ("+colNames+") VALUES("+string.Join(",",Enumerable.Range(0,values.Length).Select(n=>"@p"+n))+")",values);}
+                Execute(target,tx,"INSERT OR REPLACE INTO "+table+" ("+colNames+") VALUES("+string.Join(",",Enumerable.Range(0,values.Length).Select(n=>"@p"+n))+")",values);}
         }
-        using var all=Command(src,tx,"SELECT Status,SnapshotJson FROM MacPrintSafetyJobs");var jobs=new List<(string Status,PrintJob Job)>();using(var rs=all.ExecuteReader())while(rs.Read())jobs.Add((rs.GetString(0),JsonSerializer.Deserialize<PrintJob>(rs.GetString(1))!));foreach(var j in jobs)Execute(src,tx,"UPDATE PrintJobs SET Status=@p0 WHERE Id=@p1 AND TimestampUtc=@p2 AND ZplPayload=@p3",j.Status,j.Job.Id,j.Job.TimestampUtc.ToString("o"),j.Job.ZplPayload??"");
+        using var all=Command(target,tx,"SELECT Status,SnapshotJson FROM MacPrintSafetyJobs");var jobs=new List<(string Status,PrintJob Job)>();using(var rs=all.ExecuteReader())while(rs.Read())jobs.Add((rs.GetString(0),JsonSerializer.Deserialize<PrintJob>(rs.GetString(1))!));foreach(var j in jobs)Execute(target,tx,"UPDATE PrintJobs SET Status=@p0 WHERE Id=@p1 AND TimestampUtc=@p2 AND ZplPayload=@p3",j.Status,j.Job.Id,j.Job.TimestampUtc.ToString("o"),j.Job.ZplPayload??"");
         tx.Commit();
     }
     public static void RejectUnresolved(string path)

@@ -104,12 +104,12 @@ internal static class Program
         {
             DataDirectory = Path.GetFullPath(args[1]);
             using DevelopmentWorkspace smokeWorkspace = new(DataDirectory);
-            ProductConfiguration product = smokeWorkspace.Repository.GetProductConfigurations(false).First();
+            ProductConfiguration pack = smokeWorkspace.Repository.GetProductConfigurations(false).First();
             foreach (LabelTemplate template in smokeWorkspace.ActiveTemplates)
             {
                 PdfLabelDocument document = smokeWorkspace.PreviewProof(
                     smokeWorkspace.CreateRequest(
-                    product.Id, template.TemplateId, "2071231339", new DateTime(2024, 3, 22)));
+                    pack.Id, template.TemplateId, "2071231339", new DateTime(2024, 3, 22)));
                 using (smokeWorkspace.AcquireOutputLease())
                 {
                     File.WriteAllBytes(Path.Combine(DataDirectory, template.TemplateId + ".pdf"), document.PdfBytes);
@@ -191,8 +191,7 @@ public sealed class MacApp : Avalonia.Application
             }
         }
         base.OnFrameworkInitializationCompleted();
-        IApplicationLifetime? launched = ApplicationLifetime;
-        if (launched is IClassicDesktopStyleApplicationLifetime ready)
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime ready)
             Dispatcher.UIThread.Post(() => AutomaticUpdates.Start(ready));
     }
 }
