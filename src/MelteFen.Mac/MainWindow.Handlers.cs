@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         InvalidateProof();
     }
 
-    private void LabelPackChanged(object? _, SelectionChangedEventArgs __)
+    private void Label_Selection(object? _, SelectionChangedEventArgs __)
     {
         ApplyPreferredLabelTemplate();
         InvalidateProof();
@@ -72,16 +72,16 @@ public sealed partial class MainWindow : Window
         RefreshJobDetails();
     }
 
-    private async void SelectedProductChanged(object? _, SelectionChangedEventArgs __) => await SelectProduct();
+    private async void RefreshProductsAfterCompanyChange(object? _, SelectionChangedEventArgs __) => await SelectProduct();
 
-    private async void SelectedPackChanged(object? _, SelectionChangedEventArgs __) => await SelectPack();
+    private async void RefreshPacksAfterProductChange(object? _, SelectionChangedEventArgs __) => await SelectPack();
 
     private void RefreshLabelProductsAfterFilter(object? _, SelectionChangedEventArgs __)
     {
         if (!_loadingCompanies) ReloadLabelProducts();
     }
 
-    private async void RefreshProductsAfterCompanyChange(object? _, SelectionChangedEventArgs __) => await SelectProductCompany();
+    private async void RefreshPacksAfterCompanyChange(object? _, SelectionChangedEventArgs __) => await SelectProductCompany();
 
     private void Shown(object? _, EventArgs __)
     {
@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void CustomerLicenseStartupShown(object? _, EventArgs __) => await CheckCustomerLicense(true);
+    private async void CompanyLicenseStartupShown(object? _, EventArgs __) => await CheckCustomerLicense(true);
 
     private void WorkspaceClosed(object? _, EventArgs __)
     {

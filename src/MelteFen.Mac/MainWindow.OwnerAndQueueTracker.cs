@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
             await RefreshAsync();
         }
 
-        public async void RecoveryClicked(object? _, RoutedEventArgs __)
+        public async void ResumeClicked(object? _, RoutedEventArgs __)
         {
             if (reading || main._printerBusy || main._outputBusy) return;
             await main.OpenSafety(owner, fixedId ?? (main._latestQueueJob <= 0 ? null : (long?)main._latestQueueJob));
